@@ -22,16 +22,8 @@ public static class ES3
         Directory.CreateDirectory(Folder);
         File.WriteAllText(PathOf(file), JsonConvert.SerializeObject(data));
     }
-    public static T Load<T>(string key, string file, T defaultValue)
-    {
-        return Read(file).TryGetValue(key, out var value) ? value.ToObject<T>() : defaultValue;
-    }
-    public static void Save<T>(string key, T value, string file)
-    {
-        var data = Read(file);
-        data[key] = value is null ? JValue.CreateNull() : JToken.FromObject(value);
-        Write(file, data);
-    }
+    public static T Load<T>(string key, string file, T defaultValue) => new ES3File(file).Load(key, defaultValue);
+    public static void Save<T>(string key, T value, string file) { var store = new ES3File(file); store.Save(key, value); store.Sync(null); }
 }
 
 public class ES3Settings
