@@ -12,7 +12,7 @@ using BepInEx.Logging;
 namespace BepInEx
 {
     /// <summary>What the loader knows of one loaded plug-in.</summary>
-    public class PluginInfo { public BepInPlugin Metadata; public object Instance; }
+    public class PluginInfo { }
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class BepInPlugin : Attribute
@@ -56,7 +56,6 @@ namespace BepInEx.Logging
         public void LogInfo(object data) => Write("Info", data);
         public void LogWarning(object data) => Write("Warning", data);
         public void LogError(object data) => Write("Error", data);
-        public void LogDebug(object data) => Write("Debug", data);
     }
 }
 namespace BepInEx.Configuration
@@ -104,7 +103,6 @@ namespace BepInEx.Configuration
                     else if (line.Length > 0 && !line.StartsWith("#") && line.Contains('=')) stored[section + "." + line[..line.IndexOf('=')].Trim()] = line[(line.IndexOf('=') + 1)..].Trim();
                 }
         }
-        public int Count => entries.Count;
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) => Bind(section, key, defaultValue, new ConfigDescription(description));
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription description)
         {

@@ -15,7 +15,7 @@ namespace Unity.Netcode
 
     public struct NetworkTime { public double Time; public NetworkTime(double time) { Time = time; } }
 
-    public sealed class NetworkClient { public ulong ClientId; public NetworkObject PlayerObject; }
+    public sealed class NetworkClient { public ulong ClientId; }
 
     public sealed class NetworkSpawnManager { public readonly Dictionary<ulong, NetworkObject> SpawnedObjects = new(); }
 
@@ -26,8 +26,6 @@ namespace Unity.Netcode
         NetworkManager host;
         readonly List<NetworkManager> clients = new();
         public bool IsServer { get; private set; }
-        public bool IsHost => IsServer;
-        public bool IsClient { get; private set; }
         public bool IsListening { get; private set; }
         public ulong LocalClientId { get; private set; }
         public CustomMessagingManager CustomMessagingManager { get; private set; }
@@ -35,14 +33,14 @@ namespace Unity.Netcode
         public readonly Dictionary<ulong, NetworkClient> ConnectedClients = new();
         public IReadOnlyList<ulong> ConnectedClientsIds => ConnectedClients.Keys.ToList();
         public NetworkTime ServerTime => new(Time.unscaledTimeAsDouble);
-        public event Action<ulong> OnClientConnectedCallback, OnClientDisconnectCallback;
+        public event Action<ulong> OnClientDisconnectCallback;
 
         void Awake() { if (!Singleton) Singleton = this; }
         void OnDestroy() { Shutdown(); if (Singleton == this) Singleton = null; }
 
         public bool StartHost()
         {
-            IsServer = IsClient = IsListening = true; LocalClientId = 0;
+            IsServer = IsListening = true; LocalClientId = 0;
             CustomMessagingManager = new CustomMessagingManager(this); SpawnManager = new NetworkSpawnManager();
             ConnectedClients[0] = new NetworkClient { ClientId = 0 };
             return true;
@@ -52,12 +50,11 @@ namespace Unity.Netcode
         public bool StartClient(NetworkManager server)
         {
             if (!server || !server.IsServer) return false;
-            host = server; IsClient = IsListening = true;
+            host = server; IsListening = true;
             LocalClientId = server.ConnectedClients.Keys.Max() + 1;
             CustomMessagingManager = new CustomMessagingManager(this); SpawnManager = server.SpawnManager;
             server.clients.Add(this);
             server.ConnectedClients[LocalClientId] = new NetworkClient { ClientId = LocalClientId };
-            server.OnClientConnectedCallback?.Invoke(LocalClientId);
             return true;
         }
 
@@ -96,7 +93,6 @@ namespace Unity.Netcode
         readonly MemoryStream stream = new();
         readonly int capacity;
         public FastBufferWriter(int size, Allocator allocator) { capacity = size; }
-        public int Length => (int)stream.Length;
         /// <summary>A string as its UTF-16 length and code units.</summary>
         public void WriteValueSafe(string s, bool oneByteChars = false)
         {
@@ -135,7 +131,6 @@ namespace Unity.Netcode
             if (!net || !net.IsServer) throw new InvalidOperationException("Only the server can spawn network objects.");
             NetworkObjectId = NetworkManager.NextObjectId(); IsSpawned = true;
             net.SpawnManager.SpawnedObjects[NetworkObjectId] = this;
-            foreach (var b in GetComponentsInChildren<NetworkBehaviour>(true)) b.OnNetworkSpawn();
         }
         public void Despawn(bool destroy = true)
         {
@@ -144,7 +139,6 @@ namespace Unity.Netcode
             NetworkManager.Singleton?.SpawnManager?.SpawnedObjects.Remove(NetworkObjectId);
             if (destroy) Destroy(gameObject);
         }
-        public bool TrySetParent(Transform parent, bool worldPositionStays = true) { transform.SetParent(parent, worldPositionStays); return true; }
     }
 
     public struct NetworkObjectReference
@@ -169,11 +163,7 @@ namespace Unity.Netcode
         public NetworkManager NetworkManager => NetworkManager.Singleton;
         public bool IsSpawned => NetworkObject is { IsSpawned: true };
         public bool IsServer => NetworkManager && NetworkManager.IsServer;
-        public bool IsHost => IsServer;
-        public bool IsClient => NetworkManager && NetworkManager.IsClient;
         public bool IsOwner => NetworkObject && NetworkObject.OwnerClientId == NetworkManager?.LocalClientId;
-        public ulong OwnerClientId => NetworkObject ? NetworkObject.OwnerClientId : 0;
         public ulong NetworkObjectId => NetworkObject ? NetworkObject.NetworkObjectId : 0;
-        public virtual void OnNetworkSpawn() { }
     }
 }

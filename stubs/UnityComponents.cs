@@ -12,7 +12,6 @@ namespace UnityEngine
         public Vector3 Position; public Quaternion Rotation; public Vector3 Scale;
         public static Matrix4x4 identity => TRS(Vector3.zero, Quaternion.identity, Vector3.one);
         public static Matrix4x4 TRS(Vector3 p, Quaternion r, Vector3 s) => new() { Position = p, Rotation = r, Scale = s };
-        public Vector3 MultiplyPoint3x4(Vector3 v) => Position + Rotation * new Vector3(v.x * Scale.x, v.y * Scale.y, v.z * Scale.z);
     }
 
     public struct LayerMask
@@ -66,7 +65,6 @@ namespace UnityEngine
             return Mathf.Abs(l.x) <= size.x / 2 + margin / Mathf.Max(1e-4f, s.x) && Mathf.Abs(l.y) <= size.y / 2 + margin / Mathf.Max(1e-4f, s.y) && Mathf.Abs(l.z) <= size.z / 2 + margin / Mathf.Max(1e-4f, s.z);
         }
     }
-    public class MeshCollider : Collider { }
 
     public static class Physics
     {
@@ -96,31 +94,26 @@ namespace UnityEngine
 
     public class Rigidbody : Component
     {
-        public bool isKinematic, useGravity = true, detectCollisions = true;
+        public bool isKinematic;
         public Vector3 velocity, angularVelocity;
-        public Vector3 linearVelocity { get => velocity; set => velocity = value; }
-        public void Sleep() { }
-        public void WakeUp() { }
     }
 
     public class Mesh : Object
     {
         public Vector3[] vertices = new Vector3[0], normals = new Vector3[0];
         public Vector2[] uv = new Vector2[0];
-        public Color[] colors = new Color[0];
         public int[] triangles = new int[0];
         public int subMeshCount = 1;
         public void MarkDynamic() { }
         public void Clear() { vertices = new Vector3[0]; triangles = new int[0]; uv = new Vector2[0]; }
         public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
         public void SetUVs(int channel, List<Vector2> v) => uv = v.ToArray();
-        public void SetColors(List<Color> c) => colors = c.ToArray();
         public void SetTriangles(List<int> t, int submesh) => triangles = t.ToArray();
         public void SetTriangles(int[] t, int submesh) => triangles = t;
         public void RecalculateNormals() { }
         public void RecalculateBounds() { }
     }
-    public class MeshFilter : Component { public Mesh sharedMesh; public Mesh mesh { get => sharedMesh; set => sharedMesh = value; } }
+    public class MeshFilter : Component { public Mesh sharedMesh; }
 
     public class Shader : Object
     {
@@ -129,21 +122,14 @@ namespace UnityEngine
     public class Material : Object
     {
         readonly Dictionary<string, object> values = new();
-        public Shader shader; public Color color = Color.white; public int renderQueue; public Texture mainTexture;
+        public Shader shader; public Color color = Color.white; public int renderQueue;
         public Material(Shader shader) { this.shader = shader; name = shader?.name ?? ""; }
         public Material(Material source) { shader = source.shader; name = source.name; color = source.color; foreach (var kv in source.values) values[kv.Key] = kv.Value; }
         public bool HasProperty(string n) => true;
         public void SetColor(string n, Color c) { values[n] = c; if (n is "_Color" or "_BaseColor") color = c; }
-        public Color GetColor(string n) => values.TryGetValue(n, out var v) && v is Color c ? c : color;
         public void SetFloat(string n, float f) => values[n] = f;
-        public float GetFloat(string n) => values.TryGetValue(n, out var v) && v is float f ? f : 0;
-        public void SetInt(string n, int i) => values[n] = i;
         public void SetTexture(string n, Texture t) => values[n] = t;
-        public void SetVector(string n, Vector4 v) => values[n] = v;
         public void EnableKeyword(string k) => values[k] = true;
-        public void DisableKeyword(string k) => values.Remove(k);
-        public void SetShaderPassEnabled(string pass, bool on) { }
-        public void SetOverrideTag(string tag, string value) { }
     }
     public struct Vector4 { public float x, y, z, w; public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; } }
 
@@ -152,23 +138,20 @@ namespace UnityEngine
         public bool enabled = true;
         public Material sharedMaterial, material;
         public Material[] sharedMaterials { get => new[] { sharedMaterial }; set => sharedMaterial = value?.FirstOrDefault(); }
-        public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
         public Rendering.ShadowCastingMode shadowCastingMode;
         public bool receiveShadows = true;
-        public int renderingLayerMask;
     }
     public class MeshRenderer : Renderer { }
-    public class ParticleSystemRenderer : Renderer { public Material trailMaterial; public Mesh mesh; }
-    public class LineRenderer : Renderer { public int positionCount; public float widthMultiplier; public bool useWorldSpace; public void SetPositions(Vector3[] p) => positionCount = p.Length; }
+    public class ParticleSystemRenderer : Renderer { }
+    public class LineRenderer : Renderer { }
 
-    public class Texture : Object { public int width, height; public FilterMode filterMode; public TextureWrapMode wrapMode; public int anisoLevel; }
+    public class Texture : Object { public int width, height; public FilterMode filterMode; public TextureWrapMode wrapMode; }
     public class Texture2D : Texture
     {
         Color[] pixels;
         public Texture2D(int width, int height, TextureFormat format = TextureFormat.RGBA32, bool mipChain = true) { this.width = width; this.height = height; pixels = new Color[width * height]; }
         public void SetPixels(Color[] p) => pixels = p;
         public void SetPixel(int x, int y, Color c) => pixels[y * width + x] = c;
-        public Color GetPixel(int x, int y) => pixels[y * width + x];
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
         /// <summary>Takes the image's size from a PNG header; other data is refused.</summary>
         public bool LoadImage(byte[] data)
@@ -193,7 +176,7 @@ namespace UnityEngine
         public TextAnchor anchor; public TextAlignment alignment; public Font font;
     }
 
-    public class Light : Behaviour { public LightType type; public float intensity = 1, range = 10, spotAngle = 30; public Color color = Color.white; public LightShadows shadows; }
+    public class Light : Behaviour { public LightType type; public float intensity = 1, range = 10; public Color color = Color.white; public LightShadows shadows; }
 
     public class Camera : Behaviour
     {
@@ -201,7 +184,6 @@ namespace UnityEngine
         public float fieldOfView = 60, nearClipPlane = .3f, farClipPlane = 1000, aspect = 1;
         public RenderTexture targetTexture; public int cullingMask = -1;
         public Matrix4x4 projectionMatrix;
-        public void Render() { }
         public void CopyFrom(Camera other) { fieldOfView = other.fieldOfView; nearClipPlane = other.nearClipPlane; farClipPlane = other.farClipPlane; cullingMask = other.cullingMask; }
         public void ResetProjectionMatrix() { }
     }
@@ -212,9 +194,7 @@ namespace UnityEngine
         public float speed = 1;
         public void SetTrigger(string n) => values[n] = true;
         public void SetBool(string n, bool b) => values[n] = b;
-        public bool GetBool(string n) => values.TryGetValue(n, out var v) && v is true;
         public void SetFloat(string n, float f) => values[n] = f;
-        public void SetInteger(string n, int i) => values[n] = i;
     }
 
     public class AudioClip : Object
@@ -227,7 +207,6 @@ namespace UnityEngine
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
             new() { name = name, samples = lengthSamples, channels = channels, frequency = frequency, data = new float[lengthSamples * channels] };
         public bool SetData(float[] d, int offset) { Array.Copy(d, 0, data, offset, Math.Min(d.Length, data.Length - offset)); return true; }
-        public bool GetData(float[] d, int offset) { Array.Copy(data, offset, d, 0, Math.Min(d.Length, data.Length - offset)); return true; }
     }
 
     /// <summary>Plays nothing; records what was played, so a host can see the sounds.</summary>
@@ -308,11 +287,9 @@ namespace UnityEngine.AI
 {
     public class NavMeshAgent : Behaviour
     {
-        public bool isStopped, updatePosition = true, updateRotation = true;
-        public Vector3 velocity, destination;
+        public bool isStopped, updateRotation = true;
+        public Vector3 velocity;
         public float speed = 3.5f;
         public bool isOnNavMesh => true;
-        public bool SetDestination(Vector3 target) { destination = target; return true; }
-        public bool Warp(Vector3 p) { transform.position = p; return true; }
     }
 }

@@ -64,8 +64,6 @@ namespace UnityEngine
         public readonly Transform transform;
         public GameObject gameObject => this;
         public GameObject(string name = "GameObject") { this.name = name; scene = SceneManager.GetActiveScene(); Engine.Objects.Add(this); transform = AddComponent<Transform>(); }
-        public GameObject(string name, params Type[] types) : this(name) { foreach (var t in types) AddComponent(t); }
-        public bool activeSelf => active;
         public bool activeInHierarchy => active && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value) { active = value; if (value) foreach (var b in GetComponentsInChildren<MonoBehaviour>()) Engine.Wake(b); }
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
@@ -111,13 +109,11 @@ namespace UnityEngine
         public Coroutine StartCoroutine(IEnumerator routine) { routines.Add(routine); Engine.Step(this, routine); return new Coroutine(routine); }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void StopCoroutine(IEnumerator routine) => routines.Remove(routine);
-        public void StopAllCoroutines() => routines.Clear();
     }
 
     public sealed class Coroutine { internal readonly IEnumerator Routine; internal Coroutine(IEnumerator r) { Routine = r; } }
     public class YieldInstruction { }
     public sealed class WaitForSeconds : YieldInstruction { internal float m_Seconds; public WaitForSeconds(float seconds) { m_Seconds = seconds; } }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
 
     public sealed class Transform : Component, IEnumerable
     {
@@ -166,8 +162,6 @@ namespace UnityEngine
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         public Matrix4x4 localToWorldMatrix => Matrix4x4.TRS(position, rotation, lossyScale);
         public bool IsChildOf(Transform p) => this == p || (parentTransform != null && parentTransform.IsChildOf(p));
-        public void LookAt(Vector3 target) => rotation = Quaternion.LookRotation(target - position);
-        public void Rotate(Vector3 euler) => localRotation = localRotation * Quaternion.Euler(euler);
         public Transform Find(string n) => children.FirstOrDefault(c => c.name == n);
         internal T[] GetComponentsInChildren<T>(bool includeInactive)
         {
@@ -244,7 +238,7 @@ namespace UnityEngine
         public static void Frame(float delta = 1f / 60f)
         {
             Time.unscaledDeltaTime = delta; Time.deltaTime = delta * Time.timeScale;
-            Time.unscaledTimeAsDouble += delta; Time.timeAsDouble += Time.deltaTime; Time.frameCount++;
+            Time.unscaledTimeAsDouble += delta; Time.timeAsDouble += Time.deltaTime;
             var live = Objects.ToList().Where(g => g.activeInHierarchy).SelectMany(g => g.components.OfType<MonoBehaviour>()).ToList();
             foreach (var b in live) if (b && b.enabled && !b.started) { Wake(b); b.started = true; Call(b, "Start"); }
             foreach (var b in live) if (b && b.enabled) Call(b, "Update");
@@ -252,7 +246,6 @@ namespace UnityEngine
             var due = waiting.Where(x => x.due <= Time.timeAsDouble).ToList();
             foreach (var x in due) { waiting.Remove(x); Step(x.owner, x.routine); }
         }
-        public static void Frames(int count, float delta = 1f / 60f) { for (int i = 0; i < count; i++) Frame(delta); }
 
         /// <summary>Destroys every object and resets time, as a fresh start of the game.</summary>
         public static void Reset()
@@ -270,24 +263,19 @@ namespace UnityEngine
         public static float unscaledDeltaTime { get; internal set; } = 1f / 60f;
         public static double timeAsDouble { get; internal set; }
         public static double unscaledTimeAsDouble { get; internal set; }
-        public static float time => (float)timeAsDouble;
         public static float unscaledTime => (float)unscaledTimeAsDouble;
         public static float timeScale { get; set; } = 1f;
-        public static int frameCount { get; internal set; }
     }
 
     public static class Application
     {
         public static event Action quitting;
-        public static string persistentDataPath => System.IO.Path.GetTempPath();
         /// <summary>Raises quitting, as the game does when it closes.</summary>
         public static void Quit() => quitting?.Invoke();
     }
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine("[Warning] " + message);
         public static void LogError(object message) => Console.WriteLine("[Error] " + message);
     }
 }
