@@ -172,7 +172,7 @@ namespace Nagrodomad
             model.transform.SetParent(prefab.transform, false);
             MeshRenderer renderer;
             Vector3 volume;
-            if (kind == GearKind.RewardToken || kind == GearKind.SuperToken)
+            if (kind == GearKind.Token || kind == GearKind.SuperToken)
             {
                 bool premium = kind == GearKind.SuperToken;
                 string stem = premium ? "SuperToken" : "RewardToken";
@@ -230,7 +230,7 @@ namespace Nagrodomad
             if (scan)
             {
                 scan.headerText = definition.itemName;
-                scan.subText = (kind == GearKind.RewardToken || kind == GearKind.SuperToken) ?
+                scan.subText = (kind == GearKind.Token || kind == GearKind.SuperToken) ?
                     "Insert into Prize-O-Matic" : "Unique reward";
                 scan.nodeType = 2;
                 // Lifts the scan node to the top of the volume, e.g. .012 for a .024-tall volume.

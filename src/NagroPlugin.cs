@@ -637,7 +637,8 @@ public sealed class NagroPlugin : MonoBehaviour
         if (!Landed) { kitChannels.Clear(); return; }
         foreach (var entry in kitChannels.ToArray())
         {
-            var user = Player(entry.Key), target = Player(entry.Value.Target, true);
+            var user = Player(entry.Key);
+            var target = Player(entry.Value.Target, true);
             var held = user != null ? user.currentlyHeldObjectServer?.GetComponent<NagroItem>() : null;
             if (!user || user.isPlayerDead || user.inTerminalMenu || user.inVehicleAnimation || user.isClimbingLadder ||
                 user.inSpecialInteractAnimation || !held || held.Serial != entry.Value.Item || !CorpseReady(user, target))

@@ -7,12 +7,68 @@ using System.Linq;
 
 namespace UnityEngine
 {
+    /// <summary>A 4x4 matrix in column-vector convention, stored row by row.</summary>
     public struct Matrix4x4
     {
-        public Vector3 Position; public Quaternion Rotation; public Vector3 Scale;
-        public static Matrix4x4 identity => TRS(Vector3.zero, Quaternion.identity, Vector3.one);
-        public static Matrix4x4 TRS(Vector3 p, Quaternion r, Vector3 s) => new() { Position = p, Rotation = r, Scale = s };
+        float[] m;
+        float this[int r, int c] { get => m == null ? (r == c ? 1 : 0) : m[r * 4 + c]; set { m ??= identity.m; m[r * 4 + c] = value; } }
+        public static Matrix4x4 identity => new() { m = new float[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 } };
+        public static Matrix4x4 TRS(Vector3 p, Quaternion r, Vector3 s)
+        {
+            Vector3 x = r * Vector3.right * s.x, y = r * Vector3.up * s.y, z = r * Vector3.forward * s.z;
+            return new() { m = new[] { x.x, y.x, z.x, p.x, x.y, y.y, z.y, p.y, x.z, y.z, z.z, p.z, 0, 0, 0, 1f } };
+        }
+        public static Matrix4x4 Perspective(float fov, float aspect, float near, float far)
+        {
+            float f = 1 / Mathf.Tan(fov * Mathf.Deg2Rad / 2);
+            return new() { m = new[] { f / aspect, 0, 0, 0, 0, f, 0, 0, 0, 0, (far + near) / (near - far), 2 * far * near / (near - far), 0, 0, -1, 0 } };
+        }
+        public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
+        {
+            var r = new Matrix4x4 { m = new float[16] };
+            for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) for (int k = 0; k < 4; k++) r.m[i * 4 + j] += a[i, k] * b[k, j];
+            return r;
+        }
+        public static Vector4 operator *(Matrix4x4 a, Vector4 v) => new(
+            a[0, 0] * v.x + a[0, 1] * v.y + a[0, 2] * v.z + a[0, 3] * v.w, a[1, 0] * v.x + a[1, 1] * v.y + a[1, 2] * v.z + a[1, 3] * v.w,
+            a[2, 0] * v.x + a[2, 1] * v.y + a[2, 2] * v.z + a[2, 3] * v.w, a[3, 0] * v.x + a[3, 1] * v.y + a[3, 2] * v.z + a[3, 3] * v.w);
+        public Vector3 MultiplyPoint(Vector3 p) { var v = this * new Vector4(p.x, p.y, p.z, 1); return v.w == 0 ? new(v.x, v.y, v.z) : new(v.x / v.w, v.y / v.w, v.z / v.w); }
+        public Vector3 MultiplyPoint3x4(Vector3 p) { var v = this * new Vector4(p.x, p.y, p.z, 1); return new(v.x, v.y, v.z); }
+        public Vector3 MultiplyVector(Vector3 p) { var v = this * new Vector4(p.x, p.y, p.z, 0); return new(v.x, v.y, v.z); }
     }
+
+    public struct Bounds
+    {
+        public Vector3 center, size;
+        public Bounds(Vector3 center, Vector3 size) { this.center = center; this.size = size; }
+        public Vector3 extents => size * .5f;
+        public Vector3 min => center - extents;
+        public Vector3 max => center + extents;
+        public bool Contains(Vector3 p) => p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
+        public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
+        public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
+        void SetMinMax(Vector3 lo, Vector3 hi) { size = hi - lo; center = lo + size * .5f; }
+        /// <summary>The world box around a local box's eight corners.</summary>
+        internal static Bounds Around(Transform t, Vector3 c, Vector3 s)
+        {
+            var b = new Bounds(t.TransformPoint(c), Vector3.zero);
+            for (int i = 0; i < 8; i++) b.Encapsulate(t.TransformPoint(c + new Vector3(s.x * ((i & 1) - .5f), s.y * ((i >> 1 & 1) - .5f), s.z * ((i >> 2 & 1) - .5f))));
+            return b;
+        }
+    }
+    public struct Rect { public float x, y, width, height; public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; } }
+    public class Sprite : Object
+    {
+        public Texture2D texture; public Rect rect;
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new() { texture = texture, rect = rect };
+    }
+    public class AnimationCurve
+    {
+        public float t0, v0, t1, v1;
+        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) => new() { t0 = timeStart, v0 = valueStart, t1 = timeEnd, v1 = valueEnd };
+    }
+    public class CharacterController : Collider { public bool isGrounded = true; public float radius = .4f, height = 2.5f; public Vector3 center = new(0, 1.25f, 0), velocity; }
+    public class AudioLowPassFilter : Behaviour { }
 
     public struct LayerMask
     {
@@ -31,6 +87,7 @@ namespace UnityEngine
     public class Collider : Component
     {
         public bool enabled = true, isTrigger;
+        public virtual Bounds bounds => new(transform.position, Vector3.zero);
         internal virtual bool Hit(Vector3 origin, Vector3 dir, out float distance, out Vector3 normal) { distance = 0; normal = Vector3.zero; return false; }
         internal virtual bool Contains(Vector3 p, float margin) => false;
     }
@@ -39,6 +96,7 @@ namespace UnityEngine
     public class BoxCollider : Collider
     {
         public Vector3 center, size = Vector3.one;
+        public override Bounds bounds => Bounds.Around(transform, center, size);
         internal override bool Hit(Vector3 origin, Vector3 dir, out float distance, out Vector3 normal)
         {
             distance = 0; normal = Vector3.zero;
@@ -112,7 +170,20 @@ namespace UnityEngine
         public void SetTriangles(int[] t, int submesh) => triangles = t;
         public void RecalculateNormals() { }
         public void RecalculateBounds() { }
+        public void SetNormals(List<Vector3> n) => normals = n.ToArray();
+        /// <summary>Joins the meshes' vertices and triangles, each moved by its matrix.</summary>
+        public void CombineMeshes(CombineInstance[] parts, bool mergeSubMeshes = true, bool useMatrices = true)
+        {
+            var v = new List<Vector3>(); var t = new List<int>();
+            foreach (var part in parts)
+            {
+                t.AddRange(part.mesh.triangles.Select(i => i + v.Count));
+                v.AddRange(part.mesh.vertices.Select(p => useMatrices ? part.transform.MultiplyPoint3x4(p) : p));
+            }
+            vertices = v.ToArray(); triangles = t.ToArray();
+        }
     }
+    public struct CombineInstance { public Mesh mesh; public int subMeshIndex; public Matrix4x4 transform; }
     public class MeshFilter : Component { public Mesh sharedMesh; }
 
     public class Shader : Object
@@ -129,6 +200,8 @@ namespace UnityEngine
         public void SetColor(string n, Color c) { values[n] = c; if (n is "_Color" or "_BaseColor") color = c; }
         public void SetFloat(string n, float f) => values[n] = f;
         public void SetTexture(string n, Texture t) => values[n] = t;
+        public Texture GetTexture(string n) => values.TryGetValue(n, out var t) ? t as Texture : null;
+        public void SetTextureOffset(string n, Vector2 offset) => values[n + "_ST"] = offset;
         public void EnableKeyword(string k) => values[k] = true;
     }
     public struct Vector4 { public float x, y, z, w; public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; } }
@@ -140,12 +213,24 @@ namespace UnityEngine
         public Material[] sharedMaterials { get => new[] { sharedMaterial }; set => sharedMaterial = value?.FirstOrDefault(); }
         public Rendering.ShadowCastingMode shadowCastingMode;
         public bool receiveShadows = true;
+        /// <summary>The world box of the mesh's vertices.</summary>
+        public Bounds bounds
+        {
+            get
+            {
+                var mesh = GetComponent<MeshFilter>()?.sharedMesh;
+                if (mesh == null || mesh.vertices.Length == 0) return new(transform.position, Vector3.zero);
+                var b = new Bounds(transform.TransformPoint(mesh.vertices[0]), Vector3.zero);
+                foreach (var v in mesh.vertices) b.Encapsulate(transform.TransformPoint(v));
+                return b;
+            }
+        }
     }
     public class MeshRenderer : Renderer { }
     public class ParticleSystemRenderer : Renderer { }
     public class LineRenderer : Renderer { }
 
-    public class Texture : Object { public int width, height; public FilterMode filterMode; public TextureWrapMode wrapMode; }
+    public class Texture : Object { public int width, height; public FilterMode filterMode; public TextureWrapMode wrapMode, wrapModeU, wrapModeV; }
     public class Texture2D : Texture
     {
         Color[] pixels;
@@ -164,16 +249,22 @@ namespace UnityEngine
     }
     public class RenderTexture : Texture
     {
+        public int antiAliasing = 1; public bool useMipMap;
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format = RenderTextureFormat.ARGB32) { this.width = width; this.height = height; }
         public bool Create() => true;
         public void Release() { }
     }
-    public class Font : Object { public Material material = new(Shader.Find("GUI/Text Shader")); }
+    public class Font : Object
+    {
+        public Material material = new(Shader.Find("GUI/Text Shader"));
+        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new() { name = fontname };
+    }
 
+    [RequireComponent(typeof(MeshRenderer))]
     public class TextMesh : Component
     {
         public string text = ""; public float characterSize = 1; public int fontSize; public Color color = Color.white;
-        public TextAnchor anchor; public TextAlignment alignment; public Font font;
+        public TextAnchor anchor; public TextAlignment alignment; public Font font; public float lineSpacing = 1;
     }
 
     public class Light : Behaviour { public LightType type; public float intensity = 1, range = 10; public Color color = Color.white; public LightShadows shadows; }
@@ -181,11 +272,22 @@ namespace UnityEngine
     public class Camera : Behaviour
     {
         public static Camera main => Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled);
-        public float fieldOfView = 60, nearClipPlane = .3f, farClipPlane = 1000, aspect = 1;
+        public float fieldOfView = 60, nearClipPlane = .3f, farClipPlane = 1000, aspect = 1, depth, orthographicSize = 5;
+        public bool orthographic, allowDynamicResolution;
         public RenderTexture targetTexture; public int cullingMask = -1;
         public Matrix4x4 projectionMatrix;
+        /// <summary>World to view space, which looks down negative z.</summary>
+        public Matrix4x4 worldToCameraMatrix => Matrix4x4.TRS(Vector3.zero, Quaternion.identity, new Vector3(1, 1, -1)) * transform.worldToLocalMatrix;
         public void CopyFrom(Camera other) { fieldOfView = other.fieldOfView; nearClipPlane = other.nearClipPlane; farClipPlane = other.farClipPlane; cullingMask = other.cullingMask; }
-        public void ResetProjectionMatrix() { }
+        public void ResetProjectionMatrix() => projectionMatrix = Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane);
+        /// <summary>Nothing is drawn, so the oblique plane changes nothing.</summary>
+        public Matrix4x4 CalculateObliqueMatrix(Vector4 clipPlane) => projectionMatrix;
+        public Vector3 WorldToViewportPoint(Vector3 p)
+        {
+            var view = worldToCameraMatrix.MultiplyPoint3x4(p);
+            var clip = Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane) * new Vector4(view.x, view.y, view.z, 1);
+            return new(clip.x / clip.w * .5f + .5f, clip.y / clip.w * .5f + .5f, -view.z);
+        }
     }
 
     public class Animator : Behaviour
@@ -221,8 +323,10 @@ namespace UnityEngine
         public void PlayOneShot(AudioClip c, float scale = 1) { if (c) Played.Add((this, c, volume * scale)); }
         public void Stop() => isPlaying = false;
         public void Pause() => isPlaying = false;
+        public void UnPause() => isPlaying = clip;
     }
 
+    [RequireComponent(typeof(ParticleSystemRenderer))]
     public class ParticleSystem : Component
     {
         public bool isPlaying { get; private set; }
@@ -230,8 +334,10 @@ namespace UnityEngine
         public MainModule main => new(this);
         public EmissionModule emission => new(this);
         public ShapeModule shape => new(this);
+        public SizeOverLifetimeModule sizeOverLifetime => new(this);
+        public bool useAutoRandomSeed = true; public uint randomSeed;
         internal float rate, lifetime, speed, size, gravity; internal Color color = Color.white; internal ParticleSystemSimulationSpace space; internal bool looping = true, emitting = true; internal int maxParticles = 1000;
-        internal ParticleSystemShapeType shapeType; internal float angle, radius;
+        internal ParticleSystemShapeType shapeType; internal float angle, radius; internal bool sizing; internal MinMaxCurve growth;
         public void Play() => isPlaying = true;
         public void Stop(bool children = true, ParticleSystemStopBehavior behavior = ParticleSystemStopBehavior.StopEmitting) => isPlaying = false;
         public void Emit(int count) => isPlaying = true;
@@ -242,6 +348,8 @@ namespace UnityEngine
             public float constantMin, constantMax;
             public MinMaxCurve(float value) { constantMin = constantMax = value; }
             public MinMaxCurve(float min, float max) { constantMin = min; constantMax = max; }
+            public AnimationCurve curve;
+            public MinMaxCurve(float multiplier, AnimationCurve curve) { constantMin = constantMax = multiplier; this.curve = curve; }
             public static implicit operator MinMaxCurve(float value) => new(value);
         }
         public struct MinMaxGradient { public Color color; public MinMaxGradient(Color c) { color = c; } public static implicit operator MinMaxGradient(Color c) => new(c); }
@@ -271,6 +379,12 @@ namespace UnityEngine
             public ParticleSystemShapeType shapeType { get => p.shapeType; set => p.shapeType = value; }
             public float angle { get => p.angle; set => p.angle = value; }
             public float radius { get => p.radius; set => p.radius = value; }
+        }
+        public struct SizeOverLifetimeModule
+        {
+            readonly ParticleSystem p; internal SizeOverLifetimeModule(ParticleSystem p) { this.p = p; }
+            public bool enabled { get => p.sizing; set => p.sizing = value; }
+            public MinMaxCurve size { get => p.growth; set => p.growth = value; }
         }
     }
 }

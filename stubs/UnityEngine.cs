@@ -27,6 +27,7 @@ namespace UnityEngine
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
 
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)] public sealed class RequireComponent : Attribute { public readonly Type type; public RequireComponent(Type type) { this.type = type; } }
 
     public class Object
     {
@@ -36,11 +37,19 @@ namespace UnityEngine
         internal bool destroyed;
         public static implicit operator bool(Object o) => o is not null && !o.destroyed;
         public override string ToString() => name;
+        internal Object Clone() { var copy = (Object)MemberwiseClone(); copy.name = name + "(Clone)"; return copy; }
 
         public static void Destroy(Object o, float delay = 0f) => Engine.Destroy(o);
         public static void DestroyImmediate(Object o) => Engine.Destroy(o);
         public static void DontDestroyOnLoad(Object o) { }
         public static T Instantiate<T>(T original) where T : Object => (T)Engine.Copy(original);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
+        {
+            var copy = Instantiate(original);
+            var t = copy is GameObject g ? g.transform : (copy as Component)?.transform;
+            if (t != null) { t.SetParent(parent, false); t.SetPositionAndRotation(position, rotation); }
+            return copy;
+        }
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object =>
             Engine.Objects.Where(g => g.activeInHierarchy).SelectMany(g => g.components).OfType<T>().Where(c => c).ToArray();
@@ -60,6 +69,7 @@ namespace UnityEngine
         internal readonly List<Component> components = new();
         bool active = true;
         public int layer;
+        public string tag = "Untagged";
         public Scene scene;
         public readonly Transform transform;
         public GameObject gameObject => this;
@@ -69,13 +79,15 @@ namespace UnityEngine
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type type)
         {
+            foreach (RequireComponent r in type.GetCustomAttributes(typeof(RequireComponent), true))
+                if (!components.Any(c => r.type.IsInstanceOfType(c))) AddComponent(r.type);
             var c = (Component)Activator.CreateInstance(type, true);
             c.gameObject = this; c.name = name; components.Add(c);
             if (c is MonoBehaviour b && activeInHierarchy) Engine.Wake(b);
             return c;
         }
         public T GetComponent<T>() => components.Where(c => c).OfType<T>().FirstOrDefault();
-        public T GetComponentInChildren<T>() => GetComponentsInChildren<T>().FirstOrDefault();
+        public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
         public static GameObject CreatePrimitive(PrimitiveType type)
@@ -94,7 +106,7 @@ namespace UnityEngine
         public Transform transform => gameObject.transform;
         public string tag = "Untagged";
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
+        public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
     }
@@ -113,6 +125,7 @@ namespace UnityEngine
 
     public sealed class Coroutine { internal readonly IEnumerator Routine; internal Coroutine(IEnumerator r) { Routine = r; } }
     public class YieldInstruction { }
+    public sealed class WaitForSecondsRealtime : YieldInstruction { public float waitTime; public WaitForSecondsRealtime(float time) { waitTime = time; } }
     public sealed class WaitForSeconds : YieldInstruction { internal float m_Seconds; public WaitForSeconds(float seconds) { m_Seconds = seconds; } }
 
     public sealed class Transform : Component, IEnumerable
@@ -161,6 +174,10 @@ namespace UnityEngine
         }
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         public Matrix4x4 localToWorldMatrix => Matrix4x4.TRS(position, rotation, lossyScale);
+        public Matrix4x4 worldToLocalMatrix
+        {
+            get { Vector3 s = lossyScale; return Matrix4x4.TRS(Vector3.zero, Quaternion.identity, new Vector3(1 / s.x, 1 / s.y, 1 / s.z)) * Matrix4x4.TRS(Vector3.zero, Quaternion.Inverse(rotation), Vector3.one) * Matrix4x4.TRS(-position, Quaternion.identity, Vector3.one); }
+        }
         public bool IsChildOf(Transform p) => this == p || (parentTransform != null && parentTransform.IsChildOf(p));
         public Transform Find(string n) => children.FirstOrDefault(c => c.name == n);
         internal T[] GetComponentsInChildren<T>(bool includeInactive)
@@ -184,8 +201,12 @@ namespace UnityEngine
             if (b.awoken || !b.gameObject.activeInHierarchy) return;
             b.awoken = true; Call(b, "Awake"); Call(b, "OnEnable");
         }
-        static void Call(object target, string method) =>
-            target.GetType().GetMethod(method, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic, null, Type.EmptyTypes, null)?.Invoke(target, null);
+        /// <summary>Calls a message method; as in Unity, an exception is logged and the frame goes on.</summary>
+        static void Call(object target, string method)
+        {
+            try { target.GetType().GetMethod(method, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic, null, Type.EmptyTypes, null)?.Invoke(target, null); }
+            catch (System.Reflection.TargetInvocationException e) { Debug.LogError(e.InnerException); }
+        }
 
         internal static void Destroy(Object o)
         {
@@ -193,6 +214,8 @@ namespace UnityEngine
             if (o is Transform t) o = t.gameObject;
             if (o is GameObject g)
             {
+                if (g.destroyed) return;
+                g.destroyed = true;
                 foreach (Transform child in g.transform) Destroy(child.gameObject);
                 foreach (var c in g.components.ToList()) Destroy(c);
                 g.transform.parent?.children.Remove(g.transform);
@@ -204,7 +227,7 @@ namespace UnityEngine
 
         internal static Object Copy(Object original)
         {
-            if (original is not GameObject g) return original is Component c ? ((GameObject)Copy(c.gameObject)).components[c.gameObject.components.IndexOf(c)] : original;
+            if (original is not GameObject g) return original is Component c ? ((GameObject)Copy(c.gameObject)).components[c.gameObject.components.IndexOf(c)] : original.Clone();
             var copy = new GameObject(g.name + "(Clone)") { layer = g.layer };
             copy.transform.localPosition = g.transform.localPosition; copy.transform.localRotation = g.transform.localRotation; copy.transform.localScale = g.transform.localScale;
             foreach (var c in g.components.Skip(1))
@@ -276,7 +299,8 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void LogError(object message) => Console.WriteLine("[Error] " + message);
+        public static readonly List<string> Errors = new();
+        public static void LogError(object message) { Errors.Add(message?.ToString()); Console.WriteLine("[Error] " + message); }
     }
 }
 namespace UnityEngine.SceneManagement
@@ -287,6 +311,7 @@ namespace UnityEngine.SceneManagement
         public string name { get; internal set; }
         public bool isLoaded { get; internal set; }
         public bool IsValid() => name != null;
+        public GameObject[] GetRootGameObjects() { var self = this; return Engine.Objects.Where(g => g && g.scene == self && g.transform.parent == null).ToArray(); }
         public static bool operator ==(Scene a, Scene b) => a.name == b.name;
         public static bool operator !=(Scene a, Scene b) => a.name != b.name;
         public override bool Equals(object o) => o is Scene s && s == this;
@@ -309,6 +334,7 @@ namespace UnityEngine.SceneManagement
             sceneLoaded?.Invoke(scene, mode);
             return scene;
         }
+        public static void MoveGameObjectToScene(GameObject go, Scene scene) => go.scene = scene;
         public static void UnloadScene(string name)
         {
             var scene = GetSceneByName(name);
@@ -323,5 +349,17 @@ namespace UnityEngine.SceneManagement
 }
 namespace UnityEngine.Rendering.HighDefinition
 {
-    public class HDAdditionalCameraData : Behaviour { }
+    public class HDAdditionalCameraData : Behaviour
+    {
+        public Func<Camera, Matrix4x4> nonObliqueProjectionGetter;
+        public Transform volumeAnchorOverride;
+        public bool hasPersistentHistory;
+        public void CopyTo(HDAdditionalCameraData data) { data.nonObliqueProjectionGetter = nonObliqueProjectionGetter; data.volumeAnchorOverride = volumeAnchorOverride; data.hasPersistentHistory = hasPersistentHistory; }
+    }
+    /// <summary>Material setup for the renderer, which is not rebuilt: it records the surface type.</summary>
+    public static class HDMaterial
+    {
+        public static void SetSurfaceType(Material material, bool transparent) => material.SetFloat("_SurfaceType", transparent ? 1 : 0);
+        public static void ValidateMaterial(Material material) { }
+    }
 }

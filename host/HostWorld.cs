@@ -1,0 +1,101 @@
+// The host example: does what BepInEx and the game do for the mod, and no more. BepInEx creates
+// the plug-in once per process; the game builds its round objects, starts a host session with a
+// local player, loads the company building with its sale desk, runs GameNetworkManager.Start and
+// then runs frames. The mod's runtime comes up through its own patch on GameNetworkManager.Start.
+using System;
+using System.Linq;
+using GameNetcodeStuff;
+using Nagrodomad;
+using Unity.Netcode;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+public static class HostWorld
+{
+    static bool loaded;
+    public static NetworkManager Network;
+    public static StartOfRound Round;
+    public static TimeOfDay Clock;
+    public static Terminal Terminal;
+    public static PlayerControllerB Player;
+    public static DepositItemsDesk Desk;
+
+    /// <summary>
+    /// A fresh game on the given save slot; the plug-in itself is loaded only the first time.
+    /// </summary>
+    public static void Start(string saveSlot = "LCSaveFile1")
+    {
+        Engine.Reset();
+        if (!loaded) { loaded = true; new GameObject("BepInEx_Manager").AddComponent<NagroLoader>(); }
+        Engine.Assets.Add(MetalSheet());
+        var game = new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
+        game.currentSaveFileName = saveSlot;
+        Network = new GameObject("NetworkManager").AddComponent<NetworkManager>();
+        new GameObject("HUDManager").AddComponent<HUDManager>();
+        Engine.Frame();
+        Network.StartHost();
+        Round = Spawned<StartOfRound>("StartOfRound");
+        Round.elevatorTransform = new GameObject("HangarShip").transform;
+        Round.playersContainer = new GameObject("Players").transform;
+        Round.playerSpawnPositions = new[] { new GameObject("Spawn 0").transform };
+        Round.currentLevel = ScriptableObject.CreateInstance<SelectableLevel>();
+        Round.currentLevel.sceneName = "CompanyBuilding";
+        Round.currentLevelID = 3;
+        Round.shipHasLanded = true;
+        Clock = Spawned<TimeOfDay>("TimeOfDay");
+        Terminal = Spawned<Terminal>("Terminal");
+        Player = Spawned<PlayerControllerB>("Player");
+        Player.isPlayerControlled = true;
+        Player.thisController = Player.gameObject.AddComponent<CharacterController>();
+        Player.gameplayCamera = new GameObject("Player camera").AddComponent<Camera>();
+        Player.gameplayCamera.transform.SetParent(Player.transform, false);
+        Player.thisPlayerBody = Player.transform;
+        Round.allPlayerScripts = new[] { Player };
+        game.localPlayerController = Player;
+        SceneManager.LoadScene("CompanyBuilding", LoadSceneMode.Additive);
+        var floor = new GameObject("Company floor").AddComponent<BoxCollider>();
+        floor.size = new Vector3(60, 1, 60);
+        floor.center = new Vector3(0, -.5f, 0);
+        Desk = Spawned<DepositItemsDesk>("DepositCounter");
+        Desk.transform.position = new Vector3(0, 0, 5);
+        var counter = new GameObject("Counter trigger").AddComponent<BoxCollider>();
+        counter.transform.SetParent(Desk.transform, false);
+        counter.transform.localPosition = new Vector3(0, 1.2f, 0);
+        counter.size = new Vector3(2, .2f, 1);
+        Desk.triggerCollider = counter;
+        Desk.deskObjectsContainer = new GameObject("Desk objects");
+        Desk.deskObjectsContainer.transform.SetParent(Desk.transform, false);
+        Run(.1f);
+    }
+
+    /// <summary>
+    /// The game's template item, which the mod copies for its own items.
+    /// </summary>
+    static Item MetalSheet()
+    {
+        var item = ScriptableObject.CreateInstance<Item>();
+        item.name = "MetalSheet";
+        item.itemName = "Metal sheet";
+        item.spawnPrefab = new GameObject("MetalSheet");
+        item.spawnPrefab.AddComponent<NetworkObject>();
+        item.spawnPrefab.AddComponent<PhysicsProp>().itemProperties = item;
+        new GameObject("ScanNode").AddComponent<ScanNodeProperties>().transform.SetParent(item.spawnPrefab.transform, false);
+        item.spawnPrefab.SetActive(false);
+        return item;
+    }
+
+    /// <summary>
+    /// A game object with a network object spawned by the host and owned by the local player.
+    /// </summary>
+    static T Spawned<T>(string name) where T : Component
+    {
+        var holder = new GameObject(name);
+        holder.AddComponent<NetworkObject>().Spawn();
+        return holder.AddComponent<T>();
+    }
+
+    public static void Run(float seconds)
+    {
+        for (float t = 0; t < seconds; t += 1 / 30f) Engine.Frame(1 / 30f);
+    }
+}
