@@ -1,7 +1,8 @@
 // The host example: does what BepInEx and the game do for the mod, and no more. BepInEx creates
-// the plug-in once per process; the game builds its round objects, starts a host session with a
-// local player, loads the company building with its sale desk, runs GameNetworkManager.Start and
-// then runs frames. The mod's runtime comes up through its own patch on GameNetworkManager.Start.
+// the plug-in once per process, and the game runs GameNetworkManager.Start once, in the first
+// frame; the mod's runtime comes up through its own patch on that method. Each session then ends
+// the last one, starts a host with a local player, loads the company building with its sale desk
+// and runs frames.
 using System;
 using System.Linq;
 using GameNetcodeStuff;
@@ -21,14 +22,21 @@ public static class HostWorld
     public static DepositItemsDesk Desk;
 
     /// <summary>
-    /// A fresh game on the given save slot; the plug-in itself is loaded only the first time.
+    /// A game on the given save slot, a new save unless it is kept; the plug-in itself is loaded
+    /// only the first time.
     /// </summary>
-    public static void Start(string saveSlot = "LCSaveFile1")
+    public static void Start(string saveSlot = "LCSaveFile1", bool keepSave = false)
     {
         Engine.Reset();
-        if (!loaded) { loaded = true; new GameObject("BepInEx_Manager").AddComponent<NagroLoader>(); }
-        Engine.Assets.Add(MetalSheet());
-        var game = new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
+        if (!keepSave) ES3.DeleteFile(saveSlot);
+        if (!loaded)
+        {
+            loaded = true;
+            new GameObject("BepInEx_Manager").AddComponent<NagroLoader>();
+            Engine.Assets.Add(MetalSheet());
+            UnityEngine.Object.DontDestroyOnLoad(new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>());
+        }
+        var game = GameNetworkManager.Instance;
         game.currentSaveFileName = saveSlot;
         Network = new GameObject("NetworkManager").AddComponent<NetworkManager>();
         new GameObject("HUDManager").AddComponent<HUDManager>();

@@ -79,9 +79,37 @@ public class DepositItemsDesk : NetworkBehaviour
     public bool attacking, inGrabbingObjectsAnimation;
     bool inSellingItemsAnimation;
     public float killAnimationTimer;
-    [MethodImpl(MethodImplOptions.NoInlining)] public void PlaceItemOnCounter(PlayerControllerB playerWhoTriggered) { }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void AddObjectToDeskServerRpc(NetworkObjectReference grabbableObjectNetObject) { }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void SellAndDisplayItemProfits(int profit, int newGroupCredits) { }
+    /// <summary>The player lays the held item on the counter and asks the host to take it.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void PlaceItemOnCounter(PlayerControllerB playerWhoTriggered)
+    {
+        var held = playerWhoTriggered.currentlyHeldObjectServer;
+        if (!held) return;
+        held.DiscardItemOnClient();
+        held.transform.SetParent(deskObjectsContainer.transform, true);
+        AddObjectToDeskServerRpc(held.NetworkObject);
+    }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void AddObjectToDeskServerRpc(NetworkObjectReference grabbableObjectNetObject)
+    {
+        if (grabbableObjectNetObject.TryGet(out var network) && network.GetComponent<GrabbableObject>() is { } prop && !itemsOnCounter.Contains(prop)) itemsOnCounter.Add(prop);
+    }
+    /// <summary>The host sells what lies on the counter at its scrap value.</summary>
+    public void SellItemsOnServer()
+    {
+        if (!IsServer || itemsOnCounter.Count == 0) return;
+        int profit = itemsOnCounter.Where(prop => prop).Sum(prop => prop.scrapValue);
+        SellAndDisplayItemProfits(profit, FindObjectOfType<Terminal>().groupCredits + profit);
+    }
+    /// <summary>Pays the credits, counts the profit towards the quota and takes the sold items away.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SellAndDisplayItemProfits(int profit, int newGroupCredits)
+    {
+        FindObjectOfType<Terminal>().groupCredits = newGroupCredits;
+        TimeOfDay.Instance.quotaFulfilled += profit;
+        foreach (var prop in itemsOnCounter) if (prop) Destroy(prop.gameObject);
+        itemsOnCounter.Clear();
+    }
     [MethodImpl(MethodImplOptions.NoInlining)] public void Update() { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void Attack() { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void AttackPlayersServerRpc() { }

@@ -41,7 +41,7 @@ namespace UnityEngine
 
         public static void Destroy(Object o, float delay = 0f) => Engine.Destroy(o);
         public static void DestroyImmediate(Object o) => Engine.Destroy(o);
-        public static void DontDestroyOnLoad(Object o) { }
+        public static void DontDestroyOnLoad(Object o) { if (o is GameObject g) g.kept = true; else if (o is Component c) c.gameObject.kept = true; }
         public static T Instantiate<T>(T original) where T : Object => (T)Engine.Copy(original);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
         {
@@ -68,6 +68,7 @@ namespace UnityEngine
     {
         internal readonly List<Component> components = new();
         bool active = true;
+        internal bool kept;
         public int layer;
         public string tag = "Untagged";
         public Scene scene;
@@ -270,13 +271,13 @@ namespace UnityEngine
             foreach (var x in due) { waiting.Remove(x); Step(x.owner, x.routine); }
         }
 
-        /// <summary>Destroys every object and resets time, as a fresh start of the game.</summary>
+        /// <summary>Ends a game session: unloads every scene and destroys every object not kept with DontDestroyOnLoad.</summary>
         public static void Reset()
         {
-            foreach (var g in Objects.ToList()) if (g.transform.parent == null) Destroy(g);
-            Objects.Clear(); waiting.Clear(); Assets.Clear();
-            Time.unscaledTimeAsDouble = Time.timeAsDouble = 0; Time.timeScale = 1;
             SceneManager.Reset();
+            foreach (var g in Objects.ToList()) if (g.transform.parent == null && !g.kept) Destroy(g);
+            Objects.RemoveAll(g => g.destroyed);
+            waiting.RemoveAll(x => !x.owner);
         }
     }
 
@@ -344,7 +345,7 @@ namespace UnityEngine.SceneManagement
             if (active == scene) active = loaded.LastOrDefault();
             sceneUnloaded?.Invoke(scene);
         }
-        internal static void Reset() { loaded.Clear(); active = default; }
+        internal static void Reset() { foreach (var s in loaded.ToList()) UnloadScene(s.name); active = default; }
     }
 }
 namespace UnityEngine.Rendering.HighDefinition
