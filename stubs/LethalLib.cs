@@ -19,12 +19,12 @@ namespace LethalLib.Modules
     public static class NetworkPrefabs
     {
         public static readonly List<GameObject> Prefabs = new();
-        /// <summary>An inactive copy of a prefab under a new name, kept as a network prefab.</summary>
+        /// <summary>A copy of a prefab under a new name, kept as a network prefab asset outside the scenes.</summary>
         public static GameObject CloneNetworkPrefab(GameObject prefab, string name = null)
         {
             var copy = Object.Instantiate(prefab);
             copy.name = name ?? prefab.name;
-            copy.SetActive(false);
+            Engine.MakeAsset(copy);
             Prefabs.Add(copy);
             return copy;
         }

@@ -271,6 +271,13 @@ namespace UnityEngine
             foreach (var x in due) { waiting.Remove(x); Step(x.owner, x.routine); }
         }
 
+        /// <summary>Takes an object out of the scenes and keeps it as a loaded asset, as a prefab is.</summary>
+        internal static void MakeAsset(GameObject g)
+        {
+            Objects.RemoveAll(o => o.transform.IsChildOf(g.transform));
+            Assets.Add(g);
+        }
+
         /// <summary>Ends a game session: unloads every scene and destroys every object not kept with DontDestroyOnLoad.</summary>
         public static void Reset()
         {
