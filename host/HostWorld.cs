@@ -10,6 +10,7 @@ using Nagrodomad;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 
 public static class HostWorld
 {
@@ -39,7 +40,12 @@ public static class HostWorld
         var game = GameNetworkManager.Instance;
         game.currentSaveFileName = saveSlot;
         Network = new GameObject("NetworkManager").AddComponent<NetworkManager>();
-        new GameObject("HUDManager").AddComponent<HUDManager>();
+        var hud = new GameObject("HUDManager").AddComponent<HUDManager>();
+        hud.itemSlotIcons = Enumerable.Range(0, 4).Select(_ => hud.gameObject.AddComponent<Image>()).ToArray();
+        hud.itemOnlySlotIcon = hud.gameObject.AddComponent<Image>();
+        hud.holdingTwoHandedItem = hud.gameObject.AddComponent<Image>();
+        hud.audioListenerLowPass = hud.gameObject.AddComponent<AudioLowPassFilter>();
+        hud.gameOverAnimator = hud.gameObject.AddComponent<Animator>();
         Engine.Frame();
         Network.StartHost();
         Round = Spawned<StartOfRound>("StartOfRound");
