@@ -23,7 +23,7 @@ public static class ES3
         File.WriteAllText(PathOf(file), JsonConvert.SerializeObject(data));
     }
     public static T Load<T>(string key, string file, T defaultValue) => new ES3File(file).Load(key, defaultValue);
-    public static void DeleteFile(string file) => File.Delete(PathOf(file));
+    public static void DeleteFile(string file) { if (File.Exists(PathOf(file))) File.Delete(PathOf(file)); }
     public static void Save<T>(string key, T value, string file) { var store = new ES3File(file); store.Save(key, value); store.Sync(null); }
 }
 
