@@ -64,7 +64,12 @@ public static class HostWorld
         Player.gameplayCamera = new GameObject("Player camera").AddComponent<Camera>();
         Player.gameplayCamera.transform.SetParent(Player.transform, false);
         Player.thisPlayerBody = Player.transform;
+        Player.statusEffectAudio = Player.gameObject.AddComponent<AudioSource>();
+        Player.helmetLight = Player.gameObject.AddComponent<Light>();
+        Player.playerBodyAnimator = Player.gameObject.AddComponent<Animator>();
+        Player.mapRadarDotAnimator = Player.gameObject.AddComponent<Animator>();
         Round.allPlayerScripts = new[] { Player };
+        Round.livingPlayers = 1;
         game.localPlayerController = Player;
         SceneManager.LoadScene("CompanyBuilding", LoadSceneMode.Additive);
         var floor = new GameObject("Company floor").AddComponent<BoxCollider>();

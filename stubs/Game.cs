@@ -130,11 +130,12 @@ public class StartOfRound : NetworkBehaviour
     public Transform[] playerSpawnPositions = Array.Empty<Transform>();
     public Camera activeCamera;
     public SelectableLevel currentLevel;
-    public int currentLevelID, randomMapSeed, livingPlayers, collidersAndRoomMaskAndDefault;
+    public int currentLevelID, randomMapSeed, livingPlayers, collidersAndRoomMaskAndDefault = LayerMask.GetMask("Colliders", "Room", "Default");
     public bool allPlayersDead, inShipPhase, isChallengeFile, shipHasLanded, shipIsLeaving, shipLeftAutomatically;
     public List<Component> CurrentPlayerPhysicsRegions = new();
     public void SetSpectateCameraToGameOverMode(bool enableGameOver, PlayerControllerB localPlayer = null) { }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void ShipLeaveAutomatically(bool leavingOnMidnight = false) { }
+    /// <summary>Starts the departure once; the game calls it when the whole crew is dead.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)] public void ShipLeaveAutomatically(bool leavingOnMidnight = false) { if (!shipIsLeaving) shipLeftAutomatically = shipIsLeaving = true; }
     [MethodImpl(MethodImplOptions.NoInlining)] public void EndOfGameClientRpc(int bodiesInsured, int daysPlayersSurvived, int connectedPlayersOnServer, int scrapCollectedOnServer) { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void ReviveDeadPlayers() { }
 }
@@ -235,8 +236,24 @@ namespace GameNetcodeStuff
         public void ResetFallGravity() { }
         public void ResetPlayerBloodObjects(bool resetBodyParts = false) { }
         [MethodImpl(MethodImplOptions.NoInlining)] public void DamagePlayer(int damageNumber, bool hasDamageSFX = true, bool callRPC = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0, bool fallDamage = false, Vector3 force = default) { }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void KillPlayer(Vector3 bodyVelocity, bool spawnBody = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0, Vector3 positionOffset = default) { }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void KillPlayerServerRpc(int playerId, bool spawnBody, Vector3 bodyVelocity, int causeOfDeath, int deathAnimation, Vector3 positionOffset) { }
+        /// <summary>The owner's player dies and tells the host.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void KillPlayer(Vector3 bodyVelocity, bool spawnBody = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0, Vector3 positionOffset = default)
+        {
+            if (!IsOwner || isPlayerDead) return;
+            isPlayerDead = true; isPlayerControlled = false; health = 0;
+            KillPlayerServerRpc((int)playerClientId, spawnBody, bodyVelocity, (int)causeOfDeath, deathAnimation, positionOffset);
+        }
+        /// <summary>The host marks the death, leaves the body where the player fell and, when no one is left alive, sends the ship away.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void KillPlayerServerRpc(int playerId, bool spawnBody, Vector3 bodyVelocity, int causeOfDeath, int deathAnimation, Vector3 positionOffset)
+        {
+            isPlayerDead = true; isPlayerControlled = false;
+            if (spawnBody) { deadBody = new GameObject("Body of player " + playerId).AddComponent<DeadBodyInfo>(); deadBody.transform.position = transform.position + positionOffset; }
+            var round = StartOfRound.Instance;
+            round.livingPlayers = round.allPlayerScripts.Count(p => p && p.isPlayerControlled && !p.isPlayerDead);
+            if (round.livingPlayers == 0) { round.allPlayersDead = true; round.ShipLeaveAutomatically(); }
+        }
         [MethodImpl(MethodImplOptions.NoInlining)] public void BeginGrabObject() { }
         [MethodImpl(MethodImplOptions.NoInlining)] public IEnumerator GrabObject() { yield break; }
         [MethodImpl(MethodImplOptions.NoInlining)] public void GrabObjectClientRpc(bool grabValidated, NetworkObjectReference grabbedObject) { }

@@ -1,0 +1,34 @@
+using System.Linq;
+using LethalLib.Modules;
+using Nagrodomad;
+using UnityEngine;
+using Xunit;
+
+public class RevivalTests
+{
+    [Fact]
+    public void KitHolderIsRevivedAtTheBodyWhileDepartureWaitsAndACrewWipeWithoutAKitSendsTheShipAway()
+    {
+        HostWorld.Start("revival");
+        var kitItem = Items.Registered.First(item => item.spawnPrefab.GetComponent<NagroItem>() is { Kind: GearKind.LastShiftKit });
+        var kit = Object.Instantiate(kitItem.spawnPrefab).GetComponent<GrabbableObject>();
+        kit.NetworkObject.Spawn();
+        DrawTests.Hold(kit);
+        var player = HostWorld.Player;
+        var fell = new Vector3(3, 0, 0);
+        player.transform.position = fell;
+        player.KillPlayer(Vector3.zero);
+        HostWorld.Run(29);
+        Assert.True(player.isPlayerDead);
+        Assert.False(kit);
+        Assert.False(HostWorld.Round.shipIsLeaving);
+        HostWorld.Run(1.5f);
+        Assert.False(player.isPlayerDead);
+        Assert.Equal(40, player.health);
+        Assert.True(Vector3.Distance(player.transform.position, fell) < .1f);
+        Assert.False(HostWorld.Round.allPlayersDead);
+        player.KillPlayer(Vector3.zero);
+        HostWorld.Run(1);
+        Assert.True(HostWorld.Round.shipLeftAutomatically);
+    }
+}
