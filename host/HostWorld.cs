@@ -69,7 +69,6 @@ public static class HostWorld
         Player.playerBodyAnimator = Player.gameObject.AddComponent<Animator>();
         Player.mapRadarDotAnimator = Player.gameObject.AddComponent<Animator>();
         Round.allPlayerScripts = new[] { Player };
-        Round.livingPlayers = 1;
         game.localPlayerController = Player;
         SceneManager.LoadScene("CompanyBuilding", LoadSceneMode.Additive);
         var floor = new GameObject("Company floor").AddComponent<BoxCollider>();
