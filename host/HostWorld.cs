@@ -63,6 +63,7 @@ public static class HostWorld
         Player.thisController = Player.gameObject.AddComponent<CharacterController>();
         Player.gameplayCamera = new GameObject("Player camera").AddComponent<Camera>();
         Player.gameplayCamera.transform.SetParent(Player.transform, false);
+        Player.gameplayCamera.transform.localPosition = new Vector3(0, 1.6f, 0);
         Player.thisPlayerBody = Player.transform;
         Player.statusEffectAudio = Player.gameObject.AddComponent<AudioSource>();
         Player.helmetLight = Player.gameObject.AddComponent<Light>();

@@ -1,5 +1,3 @@
-using System.Linq;
-using LethalLib.Modules;
 using Nagrodomad;
 using UnityEngine;
 using Xunit;
@@ -10,10 +8,7 @@ public class RevivalTests
     public void KitHolderIsRevivedAtTheBodyWhileDepartureWaitsAndACrewWipeWithoutAKitSendsTheShipAway()
     {
         HostWorld.Start("revival");
-        var kitItem = Items.Registered.First(item => item.spawnPrefab.GetComponent<NagroItem>() is { Kind: GearKind.LastShiftKit });
-        var kit = Object.Instantiate(kitItem.spawnPrefab).GetComponent<GrabbableObject>();
-        kit.NetworkObject.Spawn();
-        DrawTests.Hold(kit);
+        var kit = GearTests.HoldGear(GearKind.LastShiftKit);
         var player = HostWorld.Player;
         var fell = new Vector3(3, 0, 0);
         player.transform.position = fell;

@@ -1,0 +1,51 @@
+using System.Linq;
+using LethalLib.Modules;
+using Nagrodomad;
+using Unity.Netcode;
+using UnityEngine;
+using Xunit;
+
+public class GearTests
+{
+    /// <summary>
+    /// Spawns an unserialed gear item of the kind from the mod's registered items and puts it in
+    /// the local player's hand.
+    /// </summary>
+    internal static GrabbableObject HoldGear(GearKind kind)
+    {
+        var item = Items.Registered.First(i => i.spawnPrefab.GetComponent<NagroItem>() is { } gear && gear.Kind == kind);
+        var held = Object.Instantiate(item.spawnPrefab).GetComponent<GrabbableObject>();
+        held.NetworkObject.Spawn();
+        DrawTests.Hold(held);
+        return held;
+    }
+
+    [Fact]
+    public void VaultPacksTheScrapInViewAndUnpacksItWithItsValue()
+    {
+        HostWorld.Start("vault");
+        var bolt = ScriptableObject.CreateInstance<Item>();
+        bolt.name = "Bolt";
+        bolt.isScrap = true;
+        bolt.spawnPrefab = new GameObject("Bolt");
+        bolt.spawnPrefab.AddComponent<NetworkObject>();
+        bolt.spawnPrefab.AddComponent<PhysicsProp>().itemProperties = bolt;
+        bolt.spawnPrefab.AddComponent<BoxCollider>().size = Vector3.one * .4f;
+        bolt.spawnPrefab.transform.position = new Vector3(0, -50, 0);
+        HostWorld.Round.allItemsList.itemsList.Add(bolt);
+        var scrap = Object.Instantiate(bolt.spawnPrefab, new Vector3(0, 1.6f, 2), Quaternion.identity, null).GetComponent<GrabbableObject>();
+        scrap.SetScrapValue(57);
+        scrap.NetworkObject.Spawn();
+        var vault = HoldGear(GearKind.GravityVault);
+        vault.ItemActivate(true, true);
+        HostWorld.Run(.2f);
+        Assert.False(scrap);
+        var record = NagroPlugin.Instance.campaign.Find(vault.GetComponent<NagroItem>().Serial);
+        Assert.Equal(57, record.Cargo.Single().Value);
+        vault.ItemInteractLeftRightOnClient(false);
+        HostWorld.Run(.2f);
+        Assert.Empty(record.Cargo);
+        Assert.Equal(2, record.Charges);
+        Assert.Contains(Object.FindObjectsOfType<PhysicsProp>(), prop => prop.itemProperties == bolt && prop.scrapValue == 57 && prop.IsSpawned);
+    }
+}
