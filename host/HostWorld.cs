@@ -58,17 +58,7 @@ public static class HostWorld
         Round.shipHasLanded = true;
         Clock = Spawned<TimeOfDay>("TimeOfDay");
         Terminal = Spawned<Terminal>("Terminal");
-        Player = Spawned<PlayerControllerB>("Player");
-        Player.isPlayerControlled = true;
-        Player.thisController = Player.gameObject.AddComponent<CharacterController>();
-        Player.gameplayCamera = new GameObject("Player camera").AddComponent<Camera>();
-        Player.gameplayCamera.transform.SetParent(Player.transform, false);
-        Player.gameplayCamera.transform.localPosition = new Vector3(0, 1.6f, 0);
-        Player.thisPlayerBody = Player.transform;
-        Player.statusEffectAudio = Player.gameObject.AddComponent<AudioSource>();
-        Player.helmetLight = Player.gameObject.AddComponent<Light>();
-        Player.playerBodyAnimator = Player.gameObject.AddComponent<Animator>();
-        Player.mapRadarDotAnimator = Player.gameObject.AddComponent<Animator>();
+        Player = NewPlayer("Player");
         Round.allPlayerScripts = new[] { Player };
         game.localPlayerController = Player;
         SceneManager.LoadScene("CompanyBuilding", LoadSceneMode.Additive);
@@ -85,6 +75,39 @@ public static class HostWorld
         Desk.deskObjectsContainer = new GameObject("Desk objects");
         Desk.deskObjectsContainer.transform.SetParent(Desk.transform, false);
         Run(.1f);
+    }
+
+    /// <summary>
+    /// A second employee joins the session from a client in this process.
+    /// </summary>
+    public static PlayerControllerB Join()
+    {
+        var client = new GameObject("Client NetworkManager").AddComponent<NetworkManager>();
+        client.StartClient(Network);
+        var mate = NewPlayer("Crewmate");
+        mate.actualClientId = mate.playerClientId = mate.NetworkObject.OwnerClientId = client.LocalClientId;
+        Round.allPlayerScripts = Round.allPlayerScripts.Append(mate).ToArray();
+        return mate;
+    }
+
+    /// <summary>
+    /// A controlled player at the origin, with its camera at eye height and what the game gives
+    /// every player.
+    /// </summary>
+    static PlayerControllerB NewPlayer(string name)
+    {
+        var player = Spawned<PlayerControllerB>(name);
+        player.isPlayerControlled = true;
+        player.thisController = player.gameObject.AddComponent<CharacterController>();
+        player.gameplayCamera = new GameObject(name + " camera").AddComponent<Camera>();
+        player.gameplayCamera.transform.SetParent(player.transform, false);
+        player.gameplayCamera.transform.localPosition = new Vector3(0, 1.6f, 0);
+        player.thisPlayerBody = player.transform;
+        player.statusEffectAudio = player.gameObject.AddComponent<AudioSource>();
+        player.helmetLight = player.gameObject.AddComponent<Light>();
+        player.playerBodyAnimator = player.gameObject.AddComponent<Animator>();
+        player.mapRadarDotAnimator = player.gameObject.AddComponent<Animator>();
+        return player;
     }
 
     /// <summary>

@@ -48,4 +48,36 @@ public class GearTests
         Assert.Equal(2, record.Charges);
         Assert.Contains(Object.FindObjectsOfType<PhysicsProp>(), prop => prop.itemProperties == bolt && prop.scrapValue == 57 && prop.IsSpawned);
     }
+
+    [Fact]
+    public void KitHeldFiveSecondsOverADeadCrewmatesBodyRevivesThem()
+    {
+        HostWorld.Start("kit");
+        var mate = HostWorld.Join();
+        mate.transform.position = new Vector3(2, 0, 0);
+        mate.KillPlayerServerRpc(1, true, Vector3.zero, 0, 0, Vector3.zero);
+        var kit = HoldGear(GearKind.LastShiftKit);
+        kit.ItemActivate(true, true);
+        HostWorld.Run(4.5f);
+        Assert.True(mate.isPlayerDead);
+        HostWorld.Run(1);
+        Assert.False(mate.isPlayerDead);
+        Assert.Equal(40, mate.health);
+        Assert.False(kit);
+    }
+
+    [Fact]
+    public void ReleasingTheKitEndsItsChannel()
+    {
+        HostWorld.Start("kit");
+        var mate = HostWorld.Join();
+        mate.KillPlayerServerRpc(1, true, Vector3.zero, 0, 0, Vector3.zero);
+        var kit = HoldGear(GearKind.LastShiftKit);
+        kit.ItemActivate(true, true);
+        HostWorld.Run(2);
+        HostWorld.Player.ActivateItem_canceled(null);
+        HostWorld.Run(4);
+        Assert.True(mate.isPlayerDead);
+        Assert.True(kit);
+    }
 }
