@@ -80,4 +80,67 @@ public class GearTests
         Assert.True(mate.isPlayerDead);
         Assert.True(kit);
     }
+
+    [Fact]
+    public void RiftLinksTwoWallsAndCarriesThePlayerWhoWalksIntoOne()
+    {
+        HostWorld.Start("rift");
+        foreach (var x in new[] { -4.25f, 4.25f })
+        {
+            var wall = new GameObject("Wall").AddComponent<BoxCollider>();
+            wall.transform.position = new Vector3(x, 2.5f, 0);
+            wall.size = new Vector3(.5f, 5, 6);
+        }
+        var rift = HoldGear(GearKind.FreightRift);
+        var player = HostWorld.Player;
+        player.transform.rotation = Quaternion.Euler(0, -90, 0);
+        rift.ItemActivate(true, true);
+        HostWorld.Run(.2f);
+        player.transform.rotation = Quaternion.Euler(0, 90, 0);
+        rift.ItemActivate(true, true);
+        HostWorld.Run(.2f);
+        Assert.False(rift);
+        var record = NagroPlugin.Instance.campaign.Gear.Single(gear => gear.Kind == GearKind.FreightRift);
+        Assert.Equal(TokenStatus.Consumed, record.Status);
+        player.transform.SetPositionAndRotation(new Vector3(-3.6f, 0, 0), Quaternion.Euler(0, -90, 0));
+        player.moveInputVector = new Vector2(0, 1);
+        HostWorld.Run(.5f);
+        Assert.True(player.transform.position.x > 3 && player.transform.position.x < 3.5f);
+        player.moveInputVector = Vector2.zero;
+        HostWorld.Run(91);
+        Assert.Null(record.A);
+    }
+
+    class Crawler : EnemyAI
+    {
+        internal int Steps;
+        void Update() => Steps++;
+    }
+
+    [Fact]
+    public void CoreFreezesEnemiesForThirtySecondsOfTheDayThenReleasesThem()
+    {
+        HostWorld.Start("core");
+        var crawler = new GameObject("Crawler").AddComponent<Crawler>();
+        crawler.gameObject.AddComponent<BoxCollider>();
+        HostWorld.Run(.2f);
+        var core = HoldGear(GearKind.OvertimeCore);
+        core.ItemActivate(true, true);
+        var started = System.DateTime.UtcNow;
+        HostWorld.Run(.2f);
+        Assert.True(NagroPlugin.Instance.Frozen);
+        Assert.False(core);
+        int steps = crawler.Steps;
+        HostWorld.Run(5);
+        Assert.Equal(steps, crawler.Steps);
+        Assert.False(crawler.GetComponent<BoxCollider>().enabled);
+        Assert.Equal(1, GearEffects.FrozenCount);
+        // The time stop's end is kept in real time, so the test waits for it.
+        System.Threading.Thread.Sleep(started.AddSeconds(30.5) - System.DateTime.UtcNow);
+        HostWorld.Run(26);
+        Assert.False(NagroPlugin.Instance.Frozen);
+        Assert.True(crawler.Steps > steps);
+        Assert.True(crawler.GetComponent<BoxCollider>().enabled);
+        Assert.Equal(0, GearEffects.FrozenCount);
+    }
 }
