@@ -27,6 +27,7 @@ public class GearTests
         var bolt = ScriptableObject.CreateInstance<Item>();
         bolt.name = "Bolt";
         bolt.isScrap = true;
+        bolt.weight = 1.4f;
         bolt.spawnPrefab = new GameObject("Bolt");
         bolt.spawnPrefab.AddComponent<NetworkObject>();
         bolt.spawnPrefab.AddComponent<PhysicsProp>().itemProperties = bolt;
@@ -42,10 +43,14 @@ public class GearTests
         Assert.False(scrap);
         var record = NagroPlugin.Instance.campaign.Find(vault.GetComponent<NagroItem>().Serial);
         Assert.Equal(57, record.Cargo.Single().Value);
+        var display = vault.GetComponent<NagroItem>();
+        Assert.Equal(1, display.CargoCount);
+        Assert.Equal(1.2f, NagroPlugin.CarryWeight(vault), 3);
         vault.ItemInteractLeftRightOnClient(false);
         HostWorld.Run(.2f);
         Assert.Empty(record.Cargo);
         Assert.Equal(2, record.Charges);
+        Assert.Equal(2, display.Unpacks);
         Assert.Contains(Object.FindObjectsOfType<PhysicsProp>(), prop => prop.itemProperties == bolt && prop.scrapValue == 57 && prop.IsSpawned);
     }
 
