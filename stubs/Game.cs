@@ -123,7 +123,24 @@ public class DepositItemsDesk : NetworkBehaviour
 public class StartOfRound : NetworkBehaviour
 {
     public static StartOfRound Instance;
-    void Awake() => Instance = this;
+    /// <summary>The round's item list takes the items registered through LethalLib, as LethalLib does when the round wakes.</summary>
+    void Awake() { Instance = this; allItemsList.itemsList.AddRange(LethalLib.Modules.Items.Registered.Except(allItemsList.itemsList)); }
+    /// <summary>The host brings back the items saved in the ship on its save file.</summary>
+    void Start() { if (IsServer) LoadShipGrabbableItems(); }
+    void LoadShipGrabbableItems()
+    {
+        string file = GameNetworkManager.Instance.currentSaveFileName;
+        var saved = ES3.Load(GameNetworkManager.ShipItemsKey, file, Array.Empty<float[]>());
+        foreach (var entry in saved)
+        {
+            var item = allItemsList.itemsList[(int)entry[0]];
+            var prop = Instantiate(item.spawnPrefab, new Vector3(entry[3], entry[4], entry[5]), Quaternion.identity, elevatorTransform).GetComponent<GrabbableObject>();
+            prop.isInShipRoom = prop.isInElevator = true;
+            prop.NetworkObject.Spawn();
+            if (item.isScrap) prop.SetScrapValue((int)entry[1]);
+            if (item.saveItemVariable) prop.LoadItemSaveData((int)entry[2]);
+        }
+    }
     public AllItemsList allItemsList = new();
     public PlayerControllerB[] allPlayerScripts = Array.Empty<PlayerControllerB>();
     public Transform elevatorTransform, playersContainer;
@@ -147,7 +164,20 @@ public class GameNetworkManager : MonoBehaviour
     public string currentSaveFileName = "LCSaveFile1";
     public PlayerControllerB localPlayerController;
     [MethodImpl(MethodImplOptions.NoInlining)] public void Start() { }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void SaveItemsInShip() { }
+    internal const string ShipItemsKey = "shipGrabbableItems";
+    /// <summary>
+    /// Writes every item of the round's item list that is not deactivated to the save file: its
+    /// item id, scrap value, item save data and position.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SaveItemsInShip()
+    {
+        var list = StartOfRound.Instance.allItemsList.itemsList;
+        var saved = FindObjectsOfType<GrabbableObject>().Where(prop => !prop.deactivated && list.Contains(prop.itemProperties)).Select(prop =>
+            new float[] { list.IndexOf(prop.itemProperties), prop.scrapValue, prop.itemProperties.saveItemVariable ? prop.GetItemDataToSave() : 0,
+                prop.transform.position.x, prop.transform.position.y, prop.transform.position.z }).ToArray();
+        ES3.Save(ShipItemsKey, saved, currentSaveFileName);
+    }
     [MethodImpl(MethodImplOptions.NoInlining)] public void ResetSavedGameValues() { }
 }
 
