@@ -112,7 +112,9 @@ public class DepositItemsDesk : NetworkBehaviour
     }
     [MethodImpl(MethodImplOptions.NoInlining)] public void Update() { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void Attack() { }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void AttackPlayersServerRpc() { }
+    /// <summary>The Company's attack: the desk is attacking for five seconds.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)] public void AttackPlayersServerRpc() { attacking = true; StartCoroutine(EndAttack()); }
+    IEnumerator EndAttack() { yield return new WaitForSeconds(5); attacking = false; }
     [MethodImpl(MethodImplOptions.NoInlining)] public void AttackPlayersClientRpc() { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void CollisionDetect(Collider other) { }
     [MethodImpl(MethodImplOptions.NoInlining)] public void CheckAnimationGrabPlayerServerRpc(int monsterAnimationID, int playerID) { }
