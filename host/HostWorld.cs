@@ -83,7 +83,7 @@ public static class HostWorld
     public static PlayerControllerB Join()
     {
         var client = new GameObject("Client NetworkManager").AddComponent<NetworkManager>();
-        client.StartClient(Network);
+        client.StartClient();
         var mate = NewPlayer("Crewmate");
         mate.actualClientId = mate.playerClientId = mate.NetworkObject.OwnerClientId = client.LocalClientId;
         Round.allPlayerScripts = Round.allPlayerScripts.Append(mate).ToArray();

@@ -1,5 +1,7 @@
 // Stand-in for Unity Netcode for GameObjects: network managers in one process, a host that
-// clients connect to, named messages carried between them as bytes, spawned network objects and
+// clients connect to through a process-wide transport slot (so a client may run in another load
+// context of this process, as a game on another machine would), named messages carried between
+// them as bytes, spawned network objects and
 // network behaviours. Only the members that the mod calls.
 using System;
 using System.Collections.Generic;
@@ -23,8 +25,9 @@ namespace Unity.Netcode
     {
         public static NetworkManager Singleton { get; private set; }
         static ulong nextObjectId = 1;
-        NetworkManager host;
-        readonly List<NetworkManager> clients = new();
+        /// <summary>The transport: each peer's message inbox (sender, name, bytes) and how to drop it, by client id.</summary>
+        internal readonly Dictionary<ulong, (Action<ulong, string, byte[]> inbox, Action drop)> peers = new();
+        const string Transport = "Unity.Netcode.ListeningHost";
         public bool IsServer { get; private set; }
         public bool IsListening { get; private set; }
         public ulong LocalClientId { get; private set; }
@@ -43,18 +46,29 @@ namespace Unity.Netcode
             IsServer = IsListening = true; LocalClientId = 0;
             CustomMessagingManager = new CustomMessagingManager(this); SpawnManager = new NetworkSpawnManager();
             ConnectedClients[0] = new NetworkClient { ClientId = 0 };
+            peers[0] = (Receive, null);
+            AppDomain.CurrentDomain.SetData(Transport, (Func<Action<ulong, string, byte[]>, Action, (ulong, Action<ulong, string, byte[]>, Action)>)Accept);
             return true;
         }
 
-        /// <summary>Joins a host in this process; the host gives the next client id.</summary>
-        public bool StartClient(NetworkManager server)
+        /// <summary>A client connects: the host gives it the next client id, its own inbox and a way to leave.</summary>
+        (ulong, Action<ulong, string, byte[]>, Action) Accept(Action<ulong, string, byte[]> inbox, Action drop)
         {
-            if (!server || !server.IsServer) return false;
-            host = server; IsListening = true;
-            LocalClientId = server.ConnectedClients.Keys.Max() + 1;
-            CustomMessagingManager = new CustomMessagingManager(this); SpawnManager = server.SpawnManager;
-            server.clients.Add(this);
-            server.ConnectedClients[LocalClientId] = new NetworkClient { ClientId = LocalClientId };
+            ulong id = ConnectedClients.Keys.Max() + 1;
+            ConnectedClients[id] = new NetworkClient { ClientId = id };
+            peers[id] = (inbox, drop);
+            return (id, Receive, () => { if (peers.Remove(id)) { ConnectedClients.Remove(id); OnClientDisconnectCallback?.Invoke(id); } });
+        }
+
+        /// <summary>Joins the host that is listening in this process.</summary>
+        public bool StartClient()
+        {
+            if (AppDomain.CurrentDomain.GetData(Transport) is not Func<Action<ulong, string, byte[]>, Action, (ulong, Action<ulong, string, byte[]>, Action)> connect) return false;
+            IsListening = true;
+            CustomMessagingManager = new CustomMessagingManager(this); SpawnManager = new NetworkSpawnManager();
+            var (id, host, leave) = connect(Receive, Shutdown);
+            LocalClientId = id;
+            peers[0] = (host, leave);
             return true;
         }
 
@@ -62,11 +76,16 @@ namespace Unity.Netcode
         {
             if (!IsListening) return;
             IsListening = false;
-            if (host) { host.clients.Remove(this); host.ConnectedClients.Remove(LocalClientId); host.OnClientDisconnectCallback?.Invoke(LocalClientId); host = null; }
-            foreach (var c in clients.ToList()) c.Shutdown();
+            foreach (var (id, peer) in peers.ToList()) if (id != LocalClientId) peer.drop?.Invoke();
+            peers.Clear();
         }
 
-        internal NetworkManager Peer(ulong id) => IsServer ? (id == LocalClientId ? this : clients.FirstOrDefault(c => c.LocalClientId == id)) : id == 0 ? host : null;
+        /// <summary>A message from a peer reaches the handler registered under its name.</summary>
+        void Receive(ulong sender, string name, byte[] bytes)
+        {
+            if (IsListening && CustomMessagingManager.handlers.TryGetValue(name, out var handler))
+                using (var reader = new FastBufferReader(bytes, Allocator.Temp)) handler(sender, reader);
+        }
         internal static ulong NextObjectId() => nextObjectId++;
     }
 
@@ -75,16 +94,13 @@ namespace Unity.Netcode
     {
         public delegate void HandleNamedMessageDelegate(ulong senderClientId, FastBufferReader messagePayload);
         readonly NetworkManager owner;
-        readonly Dictionary<string, HandleNamedMessageDelegate> handlers = new();
+        internal readonly Dictionary<string, HandleNamedMessageDelegate> handlers = new();
         internal CustomMessagingManager(NetworkManager owner) { this.owner = owner; }
         public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate handler) => handlers[name] = handler;
         public void UnregisterNamedMessageHandler(string name) => handlers.Remove(name);
         public void SendNamedMessage(string name, ulong clientId, FastBufferWriter writer, NetworkDelivery delivery = NetworkDelivery.ReliableSequenced)
         {
-            var peer = owner.Peer(clientId);
-            if (peer == null || !peer.IsListening || peer.CustomMessagingManager == null) return;
-            if (peer.CustomMessagingManager.handlers.TryGetValue(name, out var handler))
-                using (var reader = new FastBufferReader(writer.ToArray(), Allocator.Temp)) handler(owner.LocalClientId, reader);
+            if (owner.peers.TryGetValue(clientId, out var peer)) peer.inbox(owner.LocalClientId, name, writer.ToArray());
         }
     }
 
