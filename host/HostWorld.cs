@@ -23,10 +23,10 @@ public static class HostWorld
     public static DepositItemsDesk Desk;
 
     /// <summary>
-    /// A game on the given save slot, a new save unless it is kept; the plug-in itself is loaded
-    /// only the first time.
+    /// A game on the given save slot, a new save unless it is kept, hosted or joined as a client
+    /// of the host listening in this process; the plug-in itself is loaded only the first time.
     /// </summary>
-    public static void Start(string saveSlot = "LCSaveFile1", bool keepSave = false)
+    public static void Start(string saveSlot = "LCSaveFile1", bool keepSave = false, bool client = false)
     {
         Engine.Reset();
         if (!keepSave) ES3.DeleteFile(saveSlot);
@@ -47,7 +47,7 @@ public static class HostWorld
         hud.audioListenerLowPass = hud.gameObject.AddComponent<AudioLowPassFilter>();
         hud.gameOverAnimator = hud.gameObject.AddComponent<Animator>();
         Engine.Frame();
-        Network.StartHost();
+        if (client) Network.StartClient(); else Network.StartHost();
         Round = Spawned<StartOfRound>("StartOfRound");
         Round.elevatorTransform = new GameObject("HangarShip").transform;
         Round.playersContainer = new GameObject("Players").transform;
@@ -59,6 +59,7 @@ public static class HostWorld
         Clock = Spawned<TimeOfDay>("TimeOfDay");
         Terminal = Spawned<Terminal>("Terminal");
         Player = NewPlayer("Player");
+        Player.actualClientId = Player.playerClientId = Player.NetworkObject.OwnerClientId = Network.LocalClientId;
         Round.allPlayerScripts = new[] { Player };
         game.localPlayerController = Player;
         SceneManager.LoadScene("CompanyBuilding", LoadSceneMode.Additive);
@@ -84,8 +85,16 @@ public static class HostWorld
     {
         var client = new GameObject("Client NetworkManager").AddComponent<NetworkManager>();
         client.StartClient();
+        return Crewmate(client.LocalClientId);
+    }
+
+    /// <summary>
+    /// The host's player object for the employee of a connected client.
+    /// </summary>
+    public static PlayerControllerB Crewmate(ulong client)
+    {
         var mate = NewPlayer("Crewmate");
-        mate.actualClientId = mate.playerClientId = mate.NetworkObject.OwnerClientId = client.LocalClientId;
+        mate.actualClientId = mate.playerClientId = mate.NetworkObject.OwnerClientId = client;
         Round.allPlayerScripts = Round.allPlayerScripts.Append(mate).ToArray();
         return mate;
     }
@@ -127,12 +136,13 @@ public static class HostWorld
     }
 
     /// <summary>
-    /// A game object with a network object spawned by the host and owned by the local player.
+    /// A game object with a network object, spawned when this is the host.
     /// </summary>
     static T Spawned<T>(string name) where T : Component
     {
         var holder = new GameObject(name);
-        holder.AddComponent<NetworkObject>().Spawn();
+        var network = holder.AddComponent<NetworkObject>();
+        if (Network.IsServer) network.Spawn();
         return holder.AddComponent<T>();
     }
 

@@ -1,63 +1,73 @@
 using System;
+using System.Collections;
+using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.Loader;
 using Nagrodomad;
 using Newtonsoft.Json;
 using Unity.Collections;
 using Unity.Netcode;
-using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
 
 public class NetworkTests
 {
-    static T Read<T>(FastBufferReader reader)
+    /// <summary>
+    /// A client's game in this process, as on another machine: the host example, the mod and the
+    /// stand-ins loaded again in their own load context, with statics of their own.
+    /// </summary>
+    sealed class ClientGame : AssemblyLoadContext
     {
-        reader.ReadValueSafe(out string json);
-        return JsonConvert.DeserializeObject<T>(json, NagroPlugin.JsonSettings);
+        readonly Type world, plugin;
+        internal ClientGame()
+        {
+            world = LoadFromAssemblyName(new AssemblyName("Host")).GetType("HostWorld");
+            plugin = LoadFromAssemblyName(new AssemblyName("Nagrodomad")).GetType("Nagrodomad.NagroPlugin");
+        }
+        protected override Assembly Load(AssemblyName name) =>
+            name.Name is "Host" or "Nagrodomad" or "Stubs" ? LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, name.Name + ".dll")) : null;
+        internal void Start() => world.GetMethod("Start").Invoke(null, ["client", false, true]);
+        internal object Runtime => plugin.GetField("Instance", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        /// <summary>The client's snapshot, read back as the host's type.</summary>
+        internal Snapshot State => JsonConvert.DeserializeObject<Snapshot>(JsonConvert.SerializeObject(plugin.GetField("snapshot", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Runtime)));
+        internal void Send(string request) =>
+            plugin.GetMethod("Send", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Runtime, [JsonConvert.DeserializeObject(request, plugin.Assembly.GetType("Nagrodomad.Request"))]);
     }
 
     [Fact]
-    public void AClientsRequestsReachTheHostWhoseStateFollowsInOneMessageOrInFragments()
+    public void AClientsRequestsReachTheHostAndItsStateFollowsTheHostsInFragmentsWhenLargeButNeverGoesBack()
     {
         HostWorld.Start("network");
-        var mate = HostWorld.Join();
-        var client = Object.FindObjectsOfType<NetworkManager>().Single(manager => !manager.IsServer).CustomMessagingManager;
-        var plugin = NagroPlugin.Instance;
-        Snapshot state = null;
-        int fragments = 0;
-        var assembly = new SnapshotAssembly();
-        client.RegisterNamedMessageHandler("galtavo.nagrodomad/1/state", (_, reader) => state = Read<Snapshot>(reader));
-        client.RegisterNamedMessageHandler("galtavo.nagrodomad/1/state-fragment", (_, reader) =>
-        {
-            fragments++;
-            if (assembly.Add(Read<SnapshotFragment>(reader), state?.Revision ?? 0) is { } json) state = JsonConvert.DeserializeObject<Snapshot>(json, NagroPlugin.JsonSettings);
-        });
-        void Send(Request request)
-        {
-            var json = JsonConvert.SerializeObject(request, NagroPlugin.JsonSettings);
-            using var writer = new FastBufferWriter(json.Length * 2 + 16, Allocator.Temp);
-            writer.WriteValueSafe(json);
-            client.SendNamedMessage("galtavo.nagrodomad/1/request", 0, writer);
-        }
-        Send(new Request { Op = "hello", Identity = Guid.NewGuid().ToString("N") });
-        Assert.Equal(plugin.campaign.Id, state.Campaign);
+        var host = NagroPlugin.Instance;
+        var client = new ClientGame();
+        client.Start();
+        var mate = HostWorld.Crewmate(HostWorld.Network.ConnectedClientsIds.Max());
+        Assert.Equal(host.campaign.Id, client.State.Campaign);
+        var stale = JsonConvert.SerializeObject(host.snapshot, NagroPlugin.JsonSettings);
         SaleTests.Sell(HostWorld.Clock.profitQuota);
-        Assert.Single(state.Gear);
         var token = SaleTests.Tokens().Single().Prop;
+        Assert.Equal(token.NetworkObjectId, client.State.Gear.Single().Object);
         mate.currentlyHeldObjectServer = mate.ItemSlots[0] = token;
-        mate.transform.position = plugin.world.InteractionPoint;
-        Send(new Request { Op = "hold" });
+        mate.transform.position = host.world.InteractionPoint;
+        client.Send("{ Op: 'hold' }");
         HostWorld.Run(.7f);
-        Send(new Request { Op = "insert", Object = token.NetworkObjectId });
-        Assert.True(state.Draw.AwaitingLever);
-        Send(new Request { Op = "lever-hold" });
+        client.Send("{ Op: 'insert', Object: " + token.NetworkObjectId + " }");
+        Assert.True(client.State.Draw.AwaitingLever);
+        client.Send("{ Op: 'lever-hold' }");
         HostWorld.Run(.5f);
-        Send(new Request { Op = "pull" });
-        Assert.False(state.Draw.AwaitingLever);
+        client.Send("{ Op: 'pull' }");
+        Assert.False(client.State.Draw.AwaitingLever);
+        long revision = client.State.Revision;
+        using (var writer = new FastBufferWriter(stale.Length * 2 + 16, Allocator.Temp))
+        {
+            writer.WriteValueSafe(stale);
+            HostWorld.Network.CustomMessagingManager.SendNamedMessage("galtavo.nagrodomad/1/state", mate.actualClientId, writer);
+        }
+        Assert.Equal(revision, client.State.Revision);
         for (int i = 0; i < 600; i++) Object.Instantiate(LethalLib.Modules.Items.Registered[2].spawnPrefab).GetComponent<GrabbableObject>().NetworkObject.Spawn();
         HostWorld.Run(12);
-        Assert.True(fragments > 1);
-        Assert.True(state.Gear.Count >= 600);
-        Assert.Equal(plugin.snapshot.Gear.Count, state.Gear.Count);
+        Assert.True(JsonConvert.SerializeObject(host.snapshot, NagroPlugin.JsonSettings).Length > 60000);
+        Assert.Equal(host.snapshot.Gear.Count, client.State.Gear.Count);
     }
 }
