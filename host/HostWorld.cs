@@ -58,8 +58,7 @@ public static class HostWorld
         Round.shipHasLanded = true;
         Clock = Spawned<TimeOfDay>("TimeOfDay");
         Terminal = Spawned<Terminal>("Terminal");
-        Player = NewPlayer("Player");
-        Player.actualClientId = Player.playerClientId = Player.NetworkObject.OwnerClientId = Network.LocalClientId;
+        Player = NewPlayer("Player", Network.LocalClientId);
         Round.allPlayerScripts = new[] { Player };
         game.localPlayerController = Player;
         SceneManager.LoadScene("CompanyBuilding", LoadSceneMode.Additive);
@@ -93,19 +92,19 @@ public static class HostWorld
     /// </summary>
     public static PlayerControllerB Crewmate(ulong client)
     {
-        var mate = NewPlayer("Crewmate");
-        mate.actualClientId = mate.playerClientId = mate.NetworkObject.OwnerClientId = client;
+        var mate = NewPlayer("Crewmate", client);
         Round.allPlayerScripts = Round.allPlayerScripts.Append(mate).ToArray();
         return mate;
     }
 
     /// <summary>
-    /// A controlled player at the origin, with its camera at eye height and what the game gives
-    /// every player.
+    /// A controlled player of the client at the origin, with its camera at eye height and what the
+    /// game gives every player.
     /// </summary>
-    static PlayerControllerB NewPlayer(string name)
+    static PlayerControllerB NewPlayer(string name, ulong client)
     {
         var player = Spawned<PlayerControllerB>(name);
+        player.actualClientId = player.playerClientId = player.NetworkObject.OwnerClientId = client;
         player.isPlayerControlled = true;
         player.thisController = player.gameObject.AddComponent<CharacterController>();
         player.gameplayCamera = new GameObject(name + " camera").AddComponent<Camera>();

@@ -1,8 +1,8 @@
 // Stand-in for Unity Netcode for GameObjects: network managers in one process, a host that
 // clients connect to through a process-wide transport slot (so a client may run in another load
 // context of this process, as a game on another machine would), named messages carried between
-// them as bytes, spawned network objects and
-// network behaviours. Only the members that the mod calls.
+// them as bytes, spawned network objects and network behaviours. Only the members that the mod
+// calls.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -10,6 +10,10 @@ using System.Linq;
 using System.Text;
 using Unity.Collections;
 using UnityEngine;
+
+// How a client reaches the listening host: it hands over its inbox and how to drop it, and gets
+// its id, the host's inbox and how to leave.
+using Connect = System.Func<System.Action<ulong, string, byte[]>, System.Action, (ulong, System.Action<ulong, string, byte[]>, System.Action)>;
 
 namespace Unity.Netcode
 {
@@ -47,7 +51,7 @@ namespace Unity.Netcode
             CustomMessagingManager = new CustomMessagingManager(this); SpawnManager = new NetworkSpawnManager();
             ConnectedClients[0] = new NetworkClient { ClientId = 0 };
             peers[0] = (Receive, null);
-            AppDomain.CurrentDomain.SetData(Transport, (Func<Action<ulong, string, byte[]>, Action, (ulong, Action<ulong, string, byte[]>, Action)>)Accept);
+            AppDomain.CurrentDomain.SetData(Transport, (Connect)Accept);
             return true;
         }
 
@@ -63,7 +67,7 @@ namespace Unity.Netcode
         /// <summary>Joins the host that is listening in this process.</summary>
         public bool StartClient()
         {
-            if (AppDomain.CurrentDomain.GetData(Transport) is not Func<Action<ulong, string, byte[]>, Action, (ulong, Action<ulong, string, byte[]>, Action)> connect) return false;
+            if (AppDomain.CurrentDomain.GetData(Transport) is not Connect connect) return false;
             IsListening = true;
             CustomMessagingManager = new CustomMessagingManager(this); SpawnManager = new NetworkSpawnManager();
             var (id, host, leave) = connect(Receive, Shutdown);

@@ -41,9 +41,9 @@ public class GearTests
         vault.ItemActivate(true, true);
         HostWorld.Run(.2f);
         Assert.False(scrap);
-        var record = NagroPlugin.Instance.campaign.Find(vault.GetComponent<NagroItem>().Serial);
-        Assert.Equal(57, record.Cargo.Single().Value);
         var display = vault.GetComponent<NagroItem>();
+        var record = NagroPlugin.Instance.campaign.Find(display.Serial);
+        Assert.Equal(57, record.Cargo.Single().Value);
         Assert.Equal(1, display.CargoCount);
         Assert.Equal(1.2f, NagroPlugin.CarryWeight(vault), 3);
         vault.ItemInteractLeftRightOnClient(false);
