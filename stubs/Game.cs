@@ -188,8 +188,21 @@ public class TimeOfDay : NetworkBehaviour
     public static TimeOfDay Instance;
     void Awake() => Instance = this;
     public int profitQuota = 130, quotaFulfilled, timesFulfilledQuota, daysUntilDeadline = 3;
-    public float totalTime = 900, normalizedTimeOfDay, shipLeaveAutomaticallyTime = .996f, globalTimeSpeedMultiplier = 1;
-    [MethodImpl(MethodImplOptions.NoInlining)] public void MoveGlobalTime() { }
+    public float totalTime = 900, normalizedTimeOfDay, shipLeaveAutomaticallyTime = .996f, globalTimeSpeedMultiplier = 1, currentDayTime;
+
+    /// <summary>On the host, the day moves on each frame while the ship has landed on a level with time.</summary>
+    void Update()
+    {
+        var round = StartOfRound.Instance;
+        if (IsServer && round && round.shipHasLanded && round.currentLevel && round.currentLevel.planetHasTime) MoveGlobalTime();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void MoveGlobalTime()
+    {
+        currentDayTime += Time.deltaTime * globalTimeSpeedMultiplier * StartOfRound.Instance.currentLevel.DaySpeedMultiplier;
+        normalizedTimeOfDay = currentDayTime / totalTime;
+    }
 }
 
 public class Terminal : NetworkBehaviour

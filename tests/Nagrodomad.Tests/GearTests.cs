@@ -126,6 +126,8 @@ public class GearTests
     public void CoreFreezesEnemiesForThirtySecondsOfTheDayThenReleasesThem()
     {
         HostWorld.Start("core");
+        HostWorld.Round.currentLevel = ScriptableObject.CreateInstance<SelectableLevel>();
+        HostWorld.Round.currentLevel.planetHasTime = true;
         var crawler = new GameObject("Crawler").AddComponent<Crawler>();
         crawler.gameObject.AddComponent<BoxCollider>();
         HostWorld.Run(.2f);
@@ -136,8 +138,10 @@ public class GearTests
         Assert.True(NagroPlugin.Instance.Frozen);
         Assert.False(core);
         int steps = crawler.Steps;
+        float day = HostWorld.Clock.normalizedTimeOfDay;
         HostWorld.Run(5);
         Assert.Equal(steps, crawler.Steps);
+        Assert.Equal(day, HostWorld.Clock.normalizedTimeOfDay);
         Assert.False(crawler.GetComponent<BoxCollider>().enabled);
         Assert.Equal(1, GearEffects.FrozenCount);
         // The time stop's end is kept in real time, so the test waits for it.
@@ -145,6 +149,7 @@ public class GearTests
         HostWorld.Run(26);
         Assert.False(NagroPlugin.Instance.Frozen);
         Assert.True(crawler.Steps > steps);
+        Assert.True(HostWorld.Clock.normalizedTimeOfDay > day);
         Assert.True(crawler.GetComponent<BoxCollider>().enabled);
         Assert.Equal(0, GearEffects.FrozenCount);
     }
