@@ -1,5 +1,9 @@
+using System.Collections.Generic;
 using System.Linq;
+using Galtavo.Economy;
 using Nagrodomad;
+using Newtonsoft.Json;
+using Unity.Netcode;
 using UnityEngine;
 using Xunit;
 
@@ -28,6 +32,19 @@ public class DrawTests
         if (seconds >= trigger.timeToHold) trigger.Interact(HostWorld.Player.transform);
         else trigger.StopInteraction();
         HostWorld.Run(.2f);
+    }
+
+    /// <summary>
+    /// Gives the token a seed whose draw rolls a prize of that kind.
+    /// </summary>
+    static void Rig(NagroItem token, PrizeKind kind)
+    {
+        var campaign = NagroPlugin.Instance.campaign;
+        campaign.Find(token.Serial).Seed = Enumerable.Range(0, 10000).First(seed =>
+        {
+            int bag = campaign.UniqueBag;
+            return Rules.Roll(seed, token.Kind == GearKind.SuperToken, ref bag).Kind == kind;
+        });
     }
 
     [Fact]
@@ -63,5 +80,87 @@ public class DrawTests
             HostWorld.Run(1);
             Assert.Null(plugin.campaign.Draw);
         }
+    }
+
+    [Fact]
+    public void WalletDrawPaysEachParticipantsBalanceAndWaitsWhileTheWalletIsNotReady()
+    {
+        HostWorld.Start("wallet");
+        HostWorld.Player.playerSteamId = 76561190000000001;
+        ES3.Save(CrewWallet.SaveKey, "not a ledger", "wallet");
+        var wallet = new GameObject("BepInEx_Manager").AddComponent<CrewWallet>();
+        SaleTests.Sell(HostWorld.Clock.profitQuota);
+        var plugin = NagroPlugin.Instance;
+        var triggers = plugin.world.Root.GetComponentsInChildren<InteractTrigger>();
+        HostWorld.Player.transform.position = plugin.world.InteractionPoint;
+        var token = SaleTests.Tokens().Single();
+        Hold(token.Prop);
+        Use(triggers[0], 1);
+        Assert.Null(plugin.campaign.Draw);
+        Assert.Same(token.Prop, HostWorld.Player.currentlyHeldObjectServer);
+        Object.Destroy(wallet.gameObject);
+        var absent = new CrewWallet.Account { Player = "steam:7", Balance = 250 };
+        ES3.Save(CrewWallet.SaveKey, JsonConvert.SerializeObject(new CrewWallet.Ledger { Wallets = { absent } }), "wallet");
+        wallet = new GameObject("BepInEx_Manager").AddComponent<CrewWallet>();
+        var heard = new List<string>();
+        CrewWallet.Paid = (player, cents) => heard.Add(player);
+        SaleTests.Sell(HostWorld.Clock.profitQuota);
+        var super = SaleTests.Tokens().Single(t => t.Kind == GearKind.SuperToken);
+        Rig(super, PrizeKind.Money);
+        int credits = HostWorld.Terminal.groupCredits;
+        Hold(super.Prop);
+        Use(triggers[0], 1);
+        Use(triggers[1], 1);
+        HostWorld.Run(11);
+        var receipt = plugin.snapshot.Receipt;
+        Assert.Equal("wallet", receipt.Backend);
+        Assert.Equal(2, receipt.Members);
+        var balances = wallet.ledger.Wallets.ToDictionary(a => a.Player, a => a.Balance);
+        Assert.Equal(250 + receipt.Amount * 100, balances["steam:7"]);
+        Assert.Equal(receipt.Amount * 100, balances["steam:76561190000000001"]);
+        Assert.Equal(balances.Keys.OrderBy(k => k), heard.OrderBy(k => k));
+        Assert.Equal(credits, HostWorld.Terminal.groupCredits);
+        Assert.Contains(receipt.Id, ES3.Load<string>(Wallet.ReceiptsKey, "wallet", null));
+        Assert.Equal(receipt.Id, JsonConvert.DeserializeObject<Campaign>(ES3.Load<string>("galtavo.nagrodomad.campaign.v1", "wallet", null)).Receipt.Id);
+    }
+
+    [Fact]
+    public void CompanyItemPrizePaysASerialedParcelAtTheHatchAndClosesOnceAllArePickedUp()
+    {
+        HostWorld.Start("parcel");
+        foreach (var name in Rules.CompanyNames)
+        {
+            var item = ScriptableObject.CreateInstance<Item>();
+            item.itemName = name;
+            item.spawnPrefab = new GameObject("Galtavo" + name.Replace(" ", ""));
+            item.spawnPrefab.AddComponent<NetworkObject>();
+            item.spawnPrefab.AddComponent<PhysicsProp>().itemProperties = item;
+            item.spawnPrefab.transform.position = new Vector3(0, -50, 0);
+            HostWorld.Round.allItemsList.itemsList.Add(item);
+        }
+        SaleTests.Sell(HostWorld.Clock.profitQuota);
+        var plugin = NagroPlugin.Instance;
+        var triggers = plugin.world.Root.GetComponentsInChildren<InteractTrigger>();
+        HostWorld.Player.transform.position = plugin.world.InteractionPoint;
+        var token = SaleTests.Tokens().Single();
+        Rig(token, PrizeKind.CompanyItem);
+        Hold(token.Prop);
+        Use(triggers[0], 1);
+        Use(triggers[1], 1);
+        HostWorld.Run(11);
+        var draw = plugin.campaign.Draw;
+        Assert.Equal(Rules.ParcelCount(false), draw.RewardSerials.Count);
+        foreach (var serial in draw.RewardSerials)
+        {
+            var record = plugin.campaign.Find(serial);
+            var prop = plugin.live[serial];
+            Assert.Equal(GearKind.CompanyReward, record.Kind);
+            Assert.Equal(record.External, prop.itemProperties.itemName);
+            Assert.True(prop.IsSpawned && Vector3.Distance(prop.transform.position, plugin.world.RewardPoint) < 1.5f);
+            Assert.NotNull(plugin.campaign.Draw);
+            Hold(prop);
+            HostWorld.Run(1);
+        }
+        Assert.Null(plugin.campaign.Draw);
     }
 }
