@@ -58,7 +58,7 @@ public static class HostWorld
         Round.shipHasLanded = true;
         Clock = Spawned<TimeOfDay>("TimeOfDay");
         Terminal = Spawned<Terminal>("Terminal");
-        Player = NewPlayer("Player", Network.LocalClientId);
+        Player = NewPlayer(Network.LocalClientId);
         Round.allPlayerScripts = new[] { Player };
         game.localPlayerController = Player;
         SceneManager.LoadScene("CompanyBuilding", LoadSceneMode.Additive);
@@ -92,17 +92,18 @@ public static class HostWorld
     /// </summary>
     public static PlayerControllerB Crewmate(ulong client)
     {
-        var mate = NewPlayer("Crewmate", client);
+        var mate = NewPlayer(client);
         Round.allPlayerScripts = Round.allPlayerScripts.Append(mate).ToArray();
         return mate;
     }
 
     /// <summary>
     /// A controlled player of the client at the origin, with its camera at eye height and what the
-    /// game gives every player.
+    /// game gives every player; named by the client, as the same player is in each game.
     /// </summary>
-    static PlayerControllerB NewPlayer(string name, ulong client)
+    static PlayerControllerB NewPlayer(ulong client)
     {
+        var name = "Player #" + client;
         var player = Spawned<PlayerControllerB>(name);
         player.actualClientId = player.playerClientId = player.NetworkObject.OwnerClientId = client;
         player.isPlayerControlled = true;
@@ -135,7 +136,8 @@ public static class HostWorld
     }
 
     /// <summary>
-    /// A game object with a network object, spawned when this is the host.
+    /// A game object with a network object, spawned when this is the host; on a client the
+    /// host's spawn of the object of the same name spawns it.
     /// </summary>
     static T Spawned<T>(string name) where T : Component
     {

@@ -1,10 +1,12 @@
 // Stand-in for Unity Netcode for GameObjects: network managers in one process, a host that
 // clients connect to through a process-wide transport slot (so a client may run in another load
 // context of this process, as a game on another machine would), named messages carried between
-// them as bytes, spawned network objects and network behaviours. Only the members that the mod
-// calls.
+// them as bytes, spawned network objects and network behaviours. A client's game gets the host's
+// spawned objects: its own in-scene objects of the same names, or copies of the registered network
+// prefabs, with the host's ids. Only the members that the mod calls.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -32,6 +34,9 @@ namespace Unity.Netcode
         /// <summary>The transport: each peer's message inbox (sender, name, bytes) and how to drop it, by client id.</summary>
         internal readonly Dictionary<ulong, (Action<ulong, string, byte[]> inbox, Action drop)> peers = new();
         const string Transport = "Unity.Netcode.ListeningHost";
+        internal const string SpawnMessage = "Unity.Netcode.Spawn", DespawnMessage = "Unity.Netcode.Despawn";
+        /// <summary>On a client, the host's spawns ("id|x|y|z|name") whose object this game does not have yet.</summary>
+        readonly List<string> pending = new();
         public bool IsServer { get; private set; }
         public bool IsListening { get; private set; }
         public ulong LocalClientId { get; private set; }
@@ -61,6 +66,7 @@ namespace Unity.Netcode
             ulong id = ConnectedClients.Keys.Max() + 1;
             ConnectedClients[id] = new NetworkClient { ClientId = id };
             peers[id] = (inbox, drop);
+            foreach (var spawned in SpawnManager.SpawnedObjects.Values) inbox(0, SpawnMessage, Encoding.UTF8.GetBytes(spawned.Describe()));
             return (id, Receive, () => { if (peers.Remove(id)) { ConnectedClients.Remove(id); OnClientDisconnectCallback?.Invoke(id); } });
         }
 
@@ -84,12 +90,55 @@ namespace Unity.Netcode
             peers.Clear();
         }
 
-        /// <summary>A message from a peer reaches the handler registered under its name.</summary>
+        /// <summary>
+        /// A message from a peer reaches the handler registered under its name; the host's spawns
+        /// and despawns reach the game whose own manager this is.
+        /// </summary>
         void Receive(ulong sender, string name, byte[] bytes)
         {
-            if (IsListening && CustomMessagingManager.handlers.TryGetValue(name, out var handler))
+            if (!IsListening) return;
+            if (name is SpawnMessage or DespawnMessage) { if (Singleton == this) Mirror(name, Encoding.UTF8.GetString(bytes)); return; }
+            if (CustomMessagingManager.handlers.TryGetValue(name, out var handler))
                 using (var reader = new FastBufferReader(bytes, Allocator.Temp)) handler(sender, reader);
         }
+
+        /// <summary>Sends the host's spawn or despawn to every client.</summary>
+        internal void Announce(string name, string message)
+        {
+            foreach (var (id, peer) in peers.ToList()) if (id != LocalClientId) peer.inbox(LocalClientId, name, Encoding.UTF8.GetBytes(message));
+        }
+
+        void Mirror(string name, string message)
+        {
+            if (name == SpawnMessage) { pending.Add(message); Resolve(); return; }
+            pending.RemoveAll(spawn => spawn.StartsWith(message + "|"));
+            if (SpawnManager.SpawnedObjects.Remove(ulong.Parse(message), out var copy) && copy) Destroy(copy.gameObject);
+        }
+
+        void Update() { if (pending.Count > 0) Resolve(); }
+
+        /// <summary>
+        /// Spawns each pending object: a copy of the registered network prefab of its name at the
+        /// host's position, else the unspawned in-scene object of its name once this game has it.
+        /// </summary>
+        void Resolve()
+        {
+            foreach (var spawn in pending.ToList())
+            {
+                var part = spawn.Split('|', 5);
+                var prefab = Prefabs().FirstOrDefault(p => p && p.name == part[4]);
+                var copy = prefab ? Instantiate(prefab).GetComponent<NetworkObject>() : FindObjectsOfType<NetworkObject>().FirstOrDefault(o => !o.IsSpawned && o.gameObject.name == part[4]);
+                if (!copy) continue;
+                if (prefab) copy.transform.position = new Vector3(float.Parse(part[1], CultureInfo.InvariantCulture), float.Parse(part[2], CultureInfo.InvariantCulture), float.Parse(part[3], CultureInfo.InvariantCulture));
+                copy.Mirror(ulong.Parse(part[0]));
+                SpawnManager.SpawnedObjects[copy.NetworkObjectId] = copy;
+                pending.Remove(spawn);
+            }
+        }
+
+        /// <summary>The game's network prefabs: those registered through LethalLib and the game's items.</summary>
+        static IEnumerable<GameObject> Prefabs() => LethalLib.Modules.NetworkPrefabs.Prefabs.Concat(
+            StartOfRound.Instance ? StartOfRound.Instance.allItemsList.itemsList.Where(item => item).Select(item => item.spawnPrefab) : Enumerable.Empty<GameObject>());
         internal static ulong NextObjectId() => nextObjectId++;
     }
 
@@ -144,21 +193,33 @@ namespace Unity.Netcode
         public ulong NetworkObjectId { get; private set; }
         public bool IsSpawned { get; private set; }
         public ulong OwnerClientId { get; set; }
-        /// <summary>Gives the object an id and lists it with the host's spawned objects.</summary>
+        /// <summary>Gives the object an id, lists it with the host's spawned objects and spawns it on the clients.</summary>
         public void Spawn(bool destroyWithScene = false)
         {
             var net = NetworkManager.Singleton;
             if (!net || !net.IsServer) throw new InvalidOperationException("Only the server can spawn network objects.");
             NetworkObjectId = NetworkManager.NextObjectId(); IsSpawned = true;
             net.SpawnManager.SpawnedObjects[NetworkObjectId] = this;
+            net.Announce(NetworkManager.SpawnMessage, Describe());
         }
         public void Despawn(bool destroy = true)
         {
             if (!IsSpawned) throw new InvalidOperationException("Object is not spawned.");
             IsSpawned = false;
-            NetworkManager.Singleton?.SpawnManager?.SpawnedObjects.Remove(NetworkObjectId);
+            var net = NetworkManager.Singleton;
+            net?.SpawnManager?.SpawnedObjects.Remove(NetworkObjectId);
+            if (net && net.IsServer) net.Announce(NetworkManager.DespawnMessage, NetworkObjectId.ToString());
             if (destroy) Destroy(gameObject);
         }
+        /// <summary>The id, position and name (a prefab's, for a copy of it) that a client spawns this object by.</summary>
+        internal string Describe()
+        {
+            var at = transform.position;
+            return string.Join("|", NetworkObjectId, at.x.ToString("R", CultureInfo.InvariantCulture), at.y.ToString("R", CultureInfo.InvariantCulture),
+                at.z.ToString("R", CultureInfo.InvariantCulture), gameObject.name.EndsWith("(Clone)") ? gameObject.name[..^7] : gameObject.name);
+        }
+        /// <summary>On a client, takes the host's id for this game's copy of the object.</summary>
+        internal void Mirror(ulong id) { NetworkObjectId = id; IsSpawned = true; }
     }
 
     public struct NetworkObjectReference
