@@ -123,11 +123,13 @@ namespace Unity.Netcode
         /// </summary>
         void Resolve()
         {
+            var prefabs = Prefabs().Where(p => p).ToList();
+            var inScene = FindObjectsOfType<NetworkObject>();
             foreach (var spawn in pending.ToList())
             {
                 var part = spawn.Split('|', 5);
-                var prefab = Prefabs().FirstOrDefault(p => p && p.name == part[4]);
-                var copy = prefab ? Instantiate(prefab).GetComponent<NetworkObject>() : FindObjectsOfType<NetworkObject>().FirstOrDefault(o => !o.IsSpawned && o.gameObject.name == part[4]);
+                var prefab = prefabs.FirstOrDefault(p => p.name == part[4]);
+                var copy = prefab ? Instantiate(prefab).GetComponent<NetworkObject>() : inScene.FirstOrDefault(o => !o.IsSpawned && o.gameObject.name == part[4]);
                 if (!copy) continue;
                 if (prefab) copy.transform.position = new Vector3(float.Parse(part[1], CultureInfo.InvariantCulture), float.Parse(part[2], CultureInfo.InvariantCulture), float.Parse(part[3], CultureInfo.InvariantCulture));
                 copy.Mirror(ulong.Parse(part[0]));
