@@ -35,6 +35,28 @@ public class DrawTests
     }
 
     /// <summary>
+    /// The machine's slot and lever triggers, with the local player standing at the machine.
+    /// </summary>
+    internal static InteractTrigger[] AtMachine()
+    {
+        var world = NagroPlugin.Instance.world;
+        HostWorld.Player.transform.position = world.InteractionPoint;
+        return world.Root.GetComponentsInChildren<InteractTrigger>();
+    }
+
+    /// <summary>
+    /// Inserts the token through the slot, pulls the lever and waits until the draw is paid.
+    /// </summary>
+    static void Play(GrabbableObject token)
+    {
+        Hold(token);
+        var triggers = AtMachine();
+        Use(triggers[0], 1);
+        Use(triggers[1], 1);
+        HostWorld.Run(11);
+    }
+
+    /// <summary>
     /// Gives the token a seed whose draw rolls a prize of that kind.
     /// </summary>
     static void Rig(NagroItem token, PrizeKind kind)
@@ -53,9 +75,8 @@ public class DrawTests
         HostWorld.Start("draw");
         SaleTests.Sell(HostWorld.Clock.profitQuota * 2);
         var plugin = NagroPlugin.Instance;
-        var triggers = plugin.world.Root.GetComponentsInChildren<InteractTrigger>();
+        var triggers = AtMachine();
         InteractTrigger slot = triggers[0], lever = triggers[1];
-        HostWorld.Player.transform.position = plugin.world.InteractionPoint;
         Use(lever, 1);
         Assert.Null(plugin.campaign.Draw);
         foreach (var token in SaleTests.Tokens().OrderBy(t => t.Kind))
@@ -91,11 +112,9 @@ public class DrawTests
         var wallet = new GameObject("BepInEx_Manager").AddComponent<CrewWallet>();
         SaleTests.Sell(HostWorld.Clock.profitQuota);
         var plugin = NagroPlugin.Instance;
-        var triggers = plugin.world.Root.GetComponentsInChildren<InteractTrigger>();
-        HostWorld.Player.transform.position = plugin.world.InteractionPoint;
         var token = SaleTests.Tokens().Single();
         Hold(token.Prop);
-        Use(triggers[0], 1);
+        Use(AtMachine()[0], 1);
         Assert.Null(plugin.campaign.Draw);
         Assert.Same(token.Prop, HostWorld.Player.currentlyHeldObjectServer);
         Object.Destroy(wallet.gameObject);
@@ -108,10 +127,7 @@ public class DrawTests
         var super = SaleTests.Tokens().Single(t => t.Kind == GearKind.SuperToken);
         Rig(super, PrizeKind.Money);
         int credits = HostWorld.Terminal.groupCredits;
-        Hold(super.Prop);
-        Use(triggers[0], 1);
-        Use(triggers[1], 1);
-        HostWorld.Run(11);
+        Play(super.Prop);
         var receipt = plugin.snapshot.Receipt;
         Assert.Equal("wallet", receipt.Backend);
         Assert.Equal(2, receipt.Members);
@@ -140,14 +156,9 @@ public class DrawTests
         }
         SaleTests.Sell(HostWorld.Clock.profitQuota);
         var plugin = NagroPlugin.Instance;
-        var triggers = plugin.world.Root.GetComponentsInChildren<InteractTrigger>();
-        HostWorld.Player.transform.position = plugin.world.InteractionPoint;
         var token = SaleTests.Tokens().Single();
         Rig(token, PrizeKind.CompanyItem);
-        Hold(token.Prop);
-        Use(triggers[0], 1);
-        Use(triggers[1], 1);
-        HostWorld.Run(11);
+        Play(token.Prop);
         var draw = plugin.campaign.Draw;
         Assert.Equal(Rules.ParcelCount(false), draw.RewardSerials.Count);
         foreach (var serial in draw.RewardSerials)

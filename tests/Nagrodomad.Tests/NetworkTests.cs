@@ -77,8 +77,8 @@ public class NetworkTests
         Assert.Equal([point.x, point.y, point.z], (float[])client.Call(nameof(InClient.MachinePoint)));
         var stale = JsonConvert.SerializeObject(host.snapshot, NagroPlugin.JsonSettings);
         SaleTests.Sell(HostWorld.Clock.profitQuota);
-        var serial = SaleTests.Tokens().Single().Serial;
-        var token = SaleTests.Tokens().Single().Prop;
+        var minted = SaleTests.Tokens().Single();
+        var token = minted.Prop;
         Assert.Equal(token.NetworkObjectId, client.State.Gear.Single().Object);
         mate.currentlyHeldObjectServer = mate.ItemSlots[0] = token;
         mate.transform.position = host.world.InteractionPoint;
@@ -100,7 +100,7 @@ public class NetworkTests
         Assert.Equal(revision, client.State.Revision);
         for (int i = 0; i < 600; i++) Object.Instantiate(LethalLib.Modules.Items.Registered[2].spawnPrefab).GetComponent<GrabbableObject>().NetworkObject.Spawn();
         Run(12);
-        Assert.Equal(serial, client.State.Receipt.Token);
+        Assert.Equal(minted.Serial, client.State.Receipt.Token);
         Assert.False((bool)client.Call(nameof(InClient.Spawned), token.NetworkObjectId));
         Assert.True(JsonConvert.SerializeObject(host.snapshot, NagroPlugin.JsonSettings).Length > 60000);
         Assert.Equal(host.snapshot.Gear.Count, client.State.Gear.Count);

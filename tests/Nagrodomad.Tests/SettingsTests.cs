@@ -13,9 +13,8 @@ public class SettingsTests
         HostWorld.Start("settings");
         SaleTests.Sell(HostWorld.Clock.profitQuota * 2);
         var plugin = NagroPlugin.Instance;
-        var triggers = plugin.world.Root.GetComponentsInChildren<InteractTrigger>();
+        var triggers = DrawTests.AtMachine();
         var paper = plugin.world.Root.GetComponentsInChildren<Transform>(true).First(t => t.name == "Printed reward receipt").gameObject;
-        HostWorld.Player.transform.position = plugin.world.InteractionPoint;
         try
         {
             foreach (var on in new[] { false, true })
