@@ -891,7 +891,7 @@ namespace Nagrodomad
                 if (Guid.TryParseExact(request.Identity, "N", out Guid parsed))
                 {
                     string id = parsed.ToString("N");
-                    if (!identities.Any(p => p.Key != sender && p.Value == id)) identities[sender] = id;
+                    if (!identities.Any(p => p.Key != sender && p.Value == id && net.ConnectedClients.ContainsKey(p.Key))) identities[sender] = id;
                 }
                 if (Ready()) Broadcast(sender);
                 return;
@@ -1118,10 +1118,11 @@ namespace Nagrodomad
             if (world != null && world.Scene == scene) { world.Dispose(); world = null; }
             if (Server && campaign != null && !quitting)
             {
-                // Only mark a carried token as lost after its object actually unloads.
+                // A token left in the unloaded scene is already destroyed with it; one left at the
+                // company may stand in another scene, outside the ship.
                 foreach (var g in campaign.Gear.Where(g => g.IsToken && g.Status == TokenStatus.Issued))
-                    if (live.TryGetValue(g.Serial, out var obj) && obj && obj.gameObject.scene == scene && !obj.isInShipRoom)
-                        if (!obj.playerHeldBy || !obj.playerHeldBy.isInHangarShipRoom) g.Status = TokenStatus.Lost;
+                    if (live.TryGetValue(g.Serial, out var obj) && (!obj || (obj.gameObject.scene == scene || scene.name == "CompanyBuilding") && !obj.isInShipRoom))
+                        if (!obj || !obj.playerHeldBy || !obj.playerHeldBy.isInHangarShipRoom) g.Status = TokenStatus.Lost;
                 Save();
             }
         }
@@ -1134,7 +1135,7 @@ namespace Nagrodomad
             // per-session state is reset before handlers are bound again.
             if (active != net)
             {
-                Unbind(); net = active; slot = null; campaign = null; invalidSave = false; identities.Clear(); live.Clear(); holds.Clear(); leverHolds.Clear(); kitChannels.Clear();
+                Unbind(); net = active; slot = null; campaign = null; invalidSave = false; identities.Clear(); live.Clear(); holds.Clear(); leverHolds.Clear(); kitChannels.Clear(); lastGearUse.Clear(); lastTravel.Clear();
                 freezeUntil = 0; snapshot = null; nextHello = 0;
                 FreezeController.Restore();
                 world?.Dispose(); world = null;

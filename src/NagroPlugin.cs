@@ -1564,19 +1564,21 @@ public sealed class NagroPlugin : MonoBehaviour
 
     /// <summary>
     /// Disposes the machine that belonged to the unloaded scene and, on the host, announces that
-    /// the company is gone. Unless the game is quitting, issued tokens left in that scene outside
-    /// the ship, and not held by a player inside the ship, are marked Lost before saving.
+    /// the company is gone. Unless the game is quitting, issued tokens left in that scene (already
+    /// destroyed with it) or, when it is the company, anywhere outside the ship, and not held by a
+    /// player inside the ship, are marked Lost before saving.
     /// </summary>
     void SceneUnloaded(Scene scene)
     {
         if (world != null && world.Scene == scene) { world.Dispose(); world = null; }
-        if (scene == companyScene) { companyScene = default; if (snapshot != null) { snapshot.Company = false; snapshot.Machine = null; } if (Server && campaign != null) Broadcast(); }
+        bool company = scene == companyScene;
+        if (company) { companyScene = default; if (snapshot != null) { snapshot.Company = false; snapshot.Machine = null; } if (Server && campaign != null) Broadcast(); }
         if (Server && campaign != null && !quitting)
         {
             foreach (var reward in campaign.Gear.Where(g => g.IsToken && g.Status == TokenStatus.Issued))
             {
-                if (!live.TryGetValue(reward.Serial, out var prop) || !prop || prop.gameObject.scene != scene || prop.isInShipRoom) continue;
-                if (!prop.playerHeldBy || !prop.playerHeldBy.isInHangarShipRoom) reward.Status = TokenStatus.Lost;
+                if (!live.TryGetValue(reward.Serial, out var prop) || prop && (prop.gameObject.scene != scene && !company || prop.isInShipRoom)) continue;
+                if (!prop || !prop.playerHeldBy || !prop.playerHeldBy.isInHangarShipRoom) reward.Status = TokenStatus.Lost;
             }
             Save();
         }

@@ -39,5 +39,7 @@ public class SaleTests
         Assert.Empty(HostWorld.Desk.itemsOnCounter);
         HostWorld.Desk.AddObjectToDeskServerRpc(token.NetworkObject);
         Assert.Empty(HostWorld.Desk.itemsOnCounter);
+        UnityEngine.SceneManagement.SceneManager.UnloadScene("CompanyBuilding");
+        Assert.All(NagroPlugin.Instance.campaign.Gear, reward => Assert.Equal(TokenStatus.Lost, reward.Status));
     }
 }
