@@ -43,20 +43,16 @@ public class NetworkTests
         }
 
         /// <summary>
-        /// The client's employee holds its copy of the host's object at the machine.
+        /// The client's employee holds its copy of the host's object.
         /// </summary>
-        public static void Hold(ulong id)
-        {
-            DrawTests.Hold(NetworkManager.Singleton.SpawnManager.SpawnedObjects[id].GetComponent<GrabbableObject>());
-            HostWorld.Player.transform.position = NagroPlugin.Instance.world.InteractionPoint;
-        }
+        public static void Hold(ulong id) => DrawTests.Hold(NetworkManager.Singleton.SpawnManager.SpawnedObjects[id].GetComponent<GrabbableObject>());
 
         /// <summary>
-        /// Presses the machine's trigger (0 the slot, 1 the lever), or completes the hold on it.
+        /// At the machine, presses its trigger (0 the slot, 1 the lever), or completes the hold on it.
         /// </summary>
         public static void Press(int trigger, bool complete)
         {
-            var pressed = NagroPlugin.Instance.world.Root.GetComponentsInChildren<InteractTrigger>()[trigger];
+            var pressed = DrawTests.AtMachine()[trigger];
             if (complete) pressed.Interact(HostWorld.Player.transform);
             else pressed.InteractEarly(HostWorld.Player);
         }
