@@ -91,7 +91,7 @@ internal static class EquipmentModels {
     return preview;
   }
 
-  // Load styling: an olive pressure shell with a recessed cargo door and an unpack counter.
+  // Gravity Vault styling: an olive pressure shell with a recessed cargo door and an unpack counter.
   static void Vault(Transform root, EquipmentMotion motion) {
     Box(root, "Pressure shell", Vector3.zero, new(.49F, .27F, .29F), Paint);
     Box(root, "Recessed cargo door", new(0F, .018F, .151F), new(.39F, .20F, .024F), Rubber);
@@ -134,7 +134,7 @@ internal static class EquipmentModels {
     Scuffs(root, new(0F, -.11F, .172F), .35F);
   }
 
-  // Unpack styling: ceramic-edged optical mouth with cyan emitters.
+  // Freight Rift styling: ceramic-edged optical mouth with cyan emitters.
   static void Projector(Transform root, EquipmentMotion motion) {
     Box(root, "Projector chassis", new(0F, -.035F, -.02F), new(.235F, .19F, .23F), Steel);
     Box(root, "Ceramic spine", new(0F, .072F, -.018F), new(.16F, .03F, .27F), Bone);
@@ -157,7 +157,7 @@ internal static class EquipmentModels {
     Scuffs(root, new(0F, -.12F, .1F), .19F);
   }
 
-  // Pulse styling: cream clinical module with high-visibility medical cross.
+  // Last Shift Kit styling: cream clinical module with high-visibility medical cross.
   static void Medical(Transform root, EquipmentMotion motion) {
     Box(root, "Medical power pack", Vector3.zero, new(.29F, .23F, .155F), Bone);
     Box(root, "Rubber surround", new(0F, -.106F, 0F), new(.31F, .055F, .18F), Rubber);
@@ -186,7 +186,7 @@ internal static class EquipmentModels {
     Scuffs(root, new(0F, .1F, .087F), .21F);
   }
 
-  // Stabilized Void styling: industrial vacuum vessel with polished orbital hardware.
+  // Overtime Core styling: industrial vacuum vessel with polished orbital hardware.
   static void Core(Transform root, EquipmentMotion motion) {
     Models.Part(root, "Vacuum vessel", PrimitiveType.Sphere, Vector3.zero, new(.167F, .22F, .167F), Rubber);
     for (int pole = -1; pole <= 1; pole += 2) {

@@ -26,8 +26,7 @@ static class GearEffects
     static readonly List<GameObject> expiredMarks = new();
     static AudioClip snap;
     /// <summary>
-    /// Both constants equal the literals 24 and 13 used in MarkFrozen, Tick and Hourglass, so
-    /// changing one means changing the other.
+    /// Hourglasses drawn around each frozen creature, and the quads Hourglass writes for each one.
     /// </summary>
     const int HourglassCount = 24, HourglassParts = 13;
 
@@ -138,7 +137,7 @@ static class GearEffects
         // moves. Radius comes from the wider horizontal extent plus 0.2, for example extents 0.5
         // and 0.3 give 0.7. Phase for network id 1000 is 1000 % 997 × 0.17 = 0.51.
         marks.Add(target, new Mark {
-            View = new Ribbons("Time-locked creature hourglasses", 24 * 13, PrizeSymbols.Ink("Time lock hourglasses", new Color(.76f, .93f, 1f))),
+            View = new Ribbons("Time-locked creature hourglasses", HourglassCount * HourglassParts, PrizeSymbols.Ink("Time lock hourglasses", new Color(.76f, .93f, 1f))),
             Offset = target.transform.InverseTransformPoint(bounds.center),
             Radius = Mathf.Clamp(Mathf.Max(bounds.extents.x, bounds.extents.z) + .2f, .45f, 8f),
             Height = Mathf.Clamp(bounds.size.y, .8f, 25f),
@@ -190,14 +189,14 @@ static class GearEffects
     internal static void Tick()
     {
         if (marks.Count == 0 && pulses.Count == 0) return;
-        var now = Time.unscaledTime; var serial = NagroPlugin.Instance ? NagroPlugin.Instance.Now : now;
+        var now = Time.unscaledTime; var serverTime = NagroPlugin.Instance ? NagroPlugin.Instance.Now : now;
         var camera = NagroPlugin.ViewCamera;
         var right = camera ? camera.transform.right : Vector3.right;
         var up = camera ? camera.transform.up : Vector3.up;
         var facing = camera ? camera.transform.forward : Vector3.forward;
         // Gives world size per unit of depth: tan of half the vertical field of view, or the
         // orthographic half-height.
-        var pixels = camera ? camera.orthographic ? camera.orthographicSize : Mathf.Tan(camera.fieldOfView * Mathf.Deg2Rad * .5f) : 1;
+        var sizePerDepth = camera ? camera.orthographic ? camera.orthographicSize : Mathf.Tan(camera.fieldOfView * Mathf.Deg2Rad * .5f) : 1;
 
         // 24 hourglasses move on three inclined rings of eight. Their phases are spread by creature network id, so every
         // viewer agrees without synchronising hidden animation state over the network.
@@ -208,9 +207,9 @@ static class GearEffects
             // enumerated.
             if (!pair.Key || !mark.View.Alive) { mark.View.Dispose(); expiredMarks.Add(pair.Key); continue; }
             mark.View.Root.transform.position = pair.Key.transform.TransformPoint(mark.Offset);
-            for (var i = 0; i < 24; i++)
+            for (var i = 0; i < HourglassCount; i++)
             {
-                var phase = serial + mark.Phase;
+                var phase = serverTime + mark.Phase;
                 // Each hourglass cycles 0→1, staggered by index. The same value later drives its
                 // sand level.
                 var raw = Mathf.Repeat((float)(phase * .065 % 1) + i * .618034f, 1);
@@ -227,13 +226,13 @@ static class GearEffects
                 var scale = Mathf.Clamp(mark.Height * .052f, .09f, .22f) * (.9f + (i % 4) * .05f);
                 // Caps on-screen size to about 6.5% of the half view height at that depth. Points
                 // behind the camera get depth 0 and collapse.
-                if (camera) { var depth = camera.orthographic ? 1 : Vector3.Dot(mark.View.Root.transform.position + center - camera.transform.position, facing); scale = Mathf.Min(scale, Mathf.Max(0, depth) * pixels * .065f); }
+                if (camera) { var depth = camera.orthographic ? 1 : Vector3.Dot(mark.View.Root.transform.position + center - camera.transform.position, facing); scale = Mathf.Min(scale, Mathf.Max(0, depth) * sizePerDepth * .065f); }
                 scale *= position;
                 var inclination = (float)Math.Sin(phase * .9 + i * 1.7) * .19f;
                 var halfRight = (right * Mathf.Cos(inclination) + up * Mathf.Sin(inclination)) * scale;
                 var halfUp = (up * Mathf.Cos(inclination) - right * Mathf.Sin(inclination)) * scale;
                 // Each hourglass owns quads i×13 through i×13+12.
-                Hourglass(mark.View, i * 13, center, halfRight, halfUp, facing, scale * .043f, raw);
+                Hourglass(mark.View, i * HourglassParts, center, halfRight, halfUp, facing, scale * .043f, raw);
             }
             mark.View.Flush();
         }

@@ -9,13 +9,9 @@
  */
 using System;
 using System.Collections.Generic;
-using GameNetcodeStuff;
-using HarmonyLib;
-using TMPro;
 using UnityEngine;
 using UnityEngine.Rendering.HighDefinition;
 using UnityEngine.Rendering;
-using Unity.Netcode;
 namespace Nagrodomad;
 
 /// <summary>
@@ -41,7 +37,7 @@ cameraRoot=new GameObject("Freight Rift preview camera "+name);camera=cameraRoot
 /// also have passed, and the point must fall inside a viewport range padded past 0..1. Example: a
 /// viewer 30 m away gives 900 &gt; 625, so nothing is rendered.
 /// </summary>
-internal void Tick(Camera viewer,Transform entrance,Point destination){camera.enabled=false;if(!viewer||destination==null)return;var center=entrance.position+Vector3.up*1.55f;var toViewer=center-viewer.transform.position;if(toViewer.sqrMagnitude>25*25||Vector3.Dot(viewer.transform.position-center,entrance.forward)<=.03f||Vector3.Dot(toViewer,viewer.transform.forward)<=0||Time.unscaledTime<nextFrame)return;var screen=viewer.WorldToViewportPoint(center);if(screen.x<-.3f||screen.x>1.3f||screen.y<-.6f||screen.y>1.6f)return;nextFrame=Time.unscaledTime+1/15f;
+internal void Tick(Camera viewer,Transform entrance,Point destination){camera.enabled=false;if(!viewer||destination==null)return;var center=entrance.position+Vector3.up*PortalView.CenterHeight;var toViewer=center-viewer.transform.position;if(toViewer.sqrMagnitude>25*25||Vector3.Dot(viewer.transform.position-center,entrance.forward)<=.03f||Vector3.Dot(toViewer,viewer.transform.forward)<=0||Time.unscaledTime<nextFrame)return;var screen=viewer.WorldToViewportPoint(center);if(screen.x<-.3f||screen.x>1.3f||screen.y<-.6f||screen.y>1.6f)return;nextFrame=Time.unscaledTime+1/15f;
 // Settings are copied only when the viewer camera changes. CopyTo overwrites the HDRP data,
 // including the projection getter, so the getter is set again.
 if(copiedCamera!=viewer){copiedCamera=viewer;camera.CopyFrom(viewer);var viewerData=viewer.GetComponent<HDAdditionalCameraData>();if(viewerData)viewerData.CopyTo(data);data.nonObliqueProjectionGetter=_=>regularProjection;
@@ -53,7 +49,7 @@ camera.cullingMask=viewer.cullingMask&~(1<<2);camera.fieldOfView=viewer.fieldOfV
 // into the entrance looks out of the exit. The camera keeps the viewer's rotated offset from the
 // entrance center, so the far view shifts as the viewer moves. The volume anchor sits 0.8 m out
 // from the exit.
-var yaw=Quaternion.Euler(0,destination.Yaw,0);var rotation=yaw*Quaternion.Euler(0,180,0)*Quaternion.Inverse(entrance.rotation);var exit=NagroPlugin.V(destination)+Vector3.up*1.55f;camera.transform.SetPositionAndRotation(exit+rotation*(viewer.transform.position-center),rotation*viewer.transform.rotation);var direction=yaw*Vector3.forward;volumeRoot.transform.position=exit+direction*.8f;
+var yaw=Quaternion.Euler(0,destination.Yaw,0);var rotation=yaw*Quaternion.Euler(0,180,0)*Quaternion.Inverse(entrance.rotation);var exit=NagroPlugin.V(destination)+Vector3.up*PortalView.CenterHeight;camera.transform.SetPositionAndRotation(exit+rotation*(viewer.transform.position-center),rotation*viewer.transform.rotation);var direction=yaw*Vector3.forward;volumeRoot.transform.position=exit+direction*.8f;
 // Puts a near clip plane 0.035 m in front of the exit, facing out, so geometry behind the
 // destination cannot block the view. The plane is built in camera space as (n, -dot(p, n)).
 var point=camera.worldToCameraMatrix.MultiplyPoint(exit+direction*.035f);var normal=camera.worldToCameraMatrix.MultiplyVector(direction).normalized;var plane=new Vector4(normal.x,normal.y,normal.z,-Vector3.Dot(point,normal));camera.projectionMatrix=camera.CalculateObliqueMatrix(plane);
@@ -63,7 +59,7 @@ var point=camera.worldToCameraMatrix.MultiplyPoint(exit+direction*.035f);var nor
 var matrix=viewer.projectionMatrix*viewer.worldToCameraMatrix*surface.transform.localToWorldMatrix;for(int i=0;i<vertices.Length;i++){var clip=matrix*new Vector4(vertices[i].x,vertices[i].y,vertices[i].z,1);var inverse=Mathf.Abs(clip.w)>1e-4f?.5f/clip.w:0;uv[i]=new Vector2(clip.x*inverse+.5f,clip.y*inverse+.5f);}mesh.uv=uv;
 // NearView repeats Tick's distance, side and facing tests, without the throttle or viewport check.
 // 625 is 25 squared.
-camera.enabled=true;surface.SetActive(Ready);}internal static bool NearView(Camera viewer,Transform entrance){if(!viewer)return false;var center=entrance.position+Vector3.up*1.55f;var toViewer=center-viewer.transform.position;return toViewer.sqrMagnitude<=625f&&Vector3.Dot(toViewer,viewer.transform.forward)>0&&Vector3.Dot(viewer.transform.position-center,entrance.forward)>.03f;}
+camera.enabled=true;surface.SetActive(Ready);}internal static bool NearView(Camera viewer,Transform entrance){if(!viewer)return false;var center=entrance.position+Vector3.up*PortalView.CenterHeight;var toViewer=center-viewer.transform.position;return toViewer.sqrMagnitude<=625f&&Vector3.Dot(toViewer,viewer.transform.forward)>0&&Vector3.Dot(viewer.transform.position-center,entrance.forward)>.03f;}
 /// <summary>
 /// Runs for every camera HDRP finishes, but only this preview counts. Its first frame sets Ready
 /// and shows the surface.
@@ -74,13 +70,13 @@ void Rendered(ScriptableRenderContext context,Camera rendered){if(rendered!=came
 /// Turbulence returns a new copy with white colour at alpha 0.2 and a transparent surface,
 /// validated so HDRP updates its keywords.
 /// </summary>
-public void Dispose(){RenderPipelineManager.endCameraRendering-=Rendered;if(camera){camera.enabled=false;camera.targetTexture=null;}if(target){target.Release();UnityEngine.Object.Destroy(target);}if(cameraRoot)UnityEngine.Object.Destroy(cameraRoot);if(volumeRoot)UnityEngine.Object.Destroy(volumeRoot);if(surface)UnityEngine.Object.Destroy(surface);if(material)UnityEngine.Object.Destroy(material);if(mesh)UnityEngine.Object.Destroy(mesh);}internal static Material Turbulence(Material source){var result=new Material(source);result.name="Freight Rift translucent turbulence";var material=result;foreach(var name in new[]{"_UnlitColor","_BaseColor","_Color"})if(material.HasProperty(name))material.SetColor(name,new Color(1,1,1,.2f));if(material.HasProperty("_BlendMode"))material.SetFloat("_BlendMode",0);HDMaterial.SetSurfaceType(material,true);HDMaterial.ValidateMaterial(material);return result;}}
+public void Dispose(){RenderPipelineManager.endCameraRendering-=Rendered;if(camera){camera.enabled=false;camera.targetTexture=null;}if(target){target.Release();UnityEngine.Object.Destroy(target);}if(cameraRoot)UnityEngine.Object.Destroy(cameraRoot);if(volumeRoot)UnityEngine.Object.Destroy(volumeRoot);if(surface)UnityEngine.Object.Destroy(surface);if(material)UnityEngine.Object.Destroy(material);if(mesh)UnityEngine.Object.Destroy(mesh);}internal static Material Turbulence(Material source){var result=new Material(source);result.name="Freight Rift translucent turbulence";foreach(var name in new[]{"_UnlitColor","_BaseColor","_Color"})if(result.HasProperty(name))result.SetColor(name,new Color(1,1,1,.2f));if(result.HasProperty("_BlendMode"))result.SetFloat("_BlendMode",0);HDMaterial.SetSurfaceType(result,true);HDMaterial.ValidateMaterial(result);return result;}}
 /// <summary>
 /// accepted, drawing and committed hold the draw id whose coin, draw and reveal cue was already
-/// queued, so each plays once per draw. tickle and celebration start at negative infinity, so the
+/// queued, so each plays once per draw. knockedAt and celebration start at negative infinity, so the
 /// flinch and lamp begin off.
 /// </summary>
-sealed class MachinePresentation:IDisposable{readonly NagroPlugin plugin;readonly MachineAudio sound;readonly MachineCabinet cabinet;readonly Transform root;readonly Light trayLight;readonly ParticleSystem steam;readonly Texture2D mistTexture;readonly Material mistMaterial;internal readonly ReceiptPrinter Printer;string accepted,drawing,committed,lastCueId;bool seenState;double tickle=double.NegativeInfinity,celebration=double.NegativeInfinity;float nextSensor;Quaternion sensorTarget=Quaternion.identity;DepositItemsDesk counter;
+sealed class MachinePresentation:IDisposable{readonly NagroPlugin plugin;readonly MachineAudio sound;readonly MachineCabinet cabinet;readonly Transform root;readonly Light trayLight;readonly ParticleSystem steam;readonly Texture2D mistTexture;readonly Material mistMaterial;internal readonly ReceiptPrinter Printer;string accepted,drawing,committed,lastCueId;bool seenState;double knockedAt=double.NegativeInfinity,celebration=double.NegativeInfinity;float nextSensor;Quaternion sensorTarget=Quaternion.identity;DepositItemsDesk counter;
 internal CorporateVoice Voice=>sound.Voice;internal string LastCue{get;private set;}internal int CueCount{get;private set;}
 internal MachinePresentation(Transform root,NagroPlugin plugin,MachineAudio sound,MachineCabinet cabinet){this.root=root;this.plugin=plugin;this.sound=sound;this.cabinet=cabinet;
 Printer=new ReceiptPrinter(root,sound,plugin);
@@ -93,7 +89,7 @@ var main=steam.main;main.playOnAwake=false;main.loop=false;main.maxParticles=20;
 // Builds the mist sprite as a radial falloff. Alpha is 0.17 at the center and falls with the
 // square of (1 - distance) to zero at the edge. Example: halfway out gives 0.17 * 0.25 = 0.0425.
 // Each material setting is applied only when the shader has that property.
-mistTexture=new Texture2D(32,32,TextureFormat.RGBA32,false);mistTexture.name="Pressure mist";mistTexture.wrapMode=TextureWrapMode.Clamp;var pixels=new Color[32*32];for(int y=0;y<32;y++)for(int x=0;x<32;x++){var d=new Vector2((x-15.5f)/15.5f,(y-15.5f)/15.5f).magnitude;pixels[y*32+x]=new Color(.8f,.82f,.79f,Mathf.Pow(Mathf.Max(0,1-d),2)*.17f);}mistTexture.SetPixels(pixels);mistTexture.Apply(false,true);mistMaterial=new Material(Shader.Find("HDRP/Unlit")??Shader.Find("Unlit/Transparent"));mistMaterial.name="Machine pressure mist";mistMaterial.renderQueue=3000;if(mistMaterial.HasProperty("_UnlitColorMap"))mistMaterial.SetTexture("_UnlitColorMap",mistTexture);if(mistMaterial.HasProperty("_UnlitColor"))mistMaterial.SetColor("_UnlitColor",Color.white);if(mistMaterial.HasProperty("_MainTex"))mistMaterial.SetTexture("_MainTex",mistTexture);foreach(var setting in new[]{new Vector2(0,1),new Vector2(1,5),new Vector2(2,10),new Vector2(3,0)}){var name=setting.x==0?"_SurfaceType":setting.x==1?"_SrcBlend":setting.x==2?"_DstBlend":"_ZWrite";if(mistMaterial.HasProperty(name))mistMaterial.SetFloat(name,setting.y);}mistMaterial.EnableKeyword("_SURFACE_TYPE_TRANSPARENT");mistMaterial.EnableKeyword("_UNLIT_COLOR_MAP");((UnityEngine.Renderer)vent.GetComponent<ParticleSystemRenderer>()).sharedMaterial=mistMaterial;}
+mistTexture=new Texture2D(32,32,TextureFormat.RGBA32,false);mistTexture.name="Pressure mist";mistTexture.wrapMode=TextureWrapMode.Clamp;var pixels=new Color[32*32];for(int y=0;y<32;y++)for(int x=0;x<32;x++){var d=new Vector2((x-15.5f)/15.5f,(y-15.5f)/15.5f).magnitude;pixels[y*32+x]=new Color(.8f,.82f,.79f,Mathf.Pow(Mathf.Max(0,1-d),2)*.17f);}mistTexture.SetPixels(pixels);mistTexture.Apply(false,true);mistMaterial=new Material(Shader.Find("HDRP/Unlit")??Shader.Find("Unlit/Transparent"));mistMaterial.name="Machine pressure mist";mistMaterial.renderQueue=3000;if(mistMaterial.HasProperty("_UnlitColorMap"))mistMaterial.SetTexture("_UnlitColorMap",mistTexture);if(mistMaterial.HasProperty("_UnlitColor"))mistMaterial.SetColor("_UnlitColor",Color.white);if(mistMaterial.HasProperty("_MainTex"))mistMaterial.SetTexture("_MainTex",mistTexture);foreach(var setting in new[]{new Vector2(0,1),new Vector2(1,5),new Vector2(2,10),new Vector2(3,0)}){var name=setting.x==0?"_SurfaceType":setting.x==1?"_SrcBlend":setting.x==2?"_DstBlend":"_ZWrite";if(mistMaterial.HasProperty(name))mistMaterial.SetFloat(name,setting.y);}mistMaterial.EnableKeyword("_SURFACE_TYPE_TRANSPARENT");mistMaterial.EnableKeyword("_UNLIT_COLOR_MAP");vent.GetComponent<ParticleSystemRenderer>().sharedMaterial=mistMaterial;}
 /// <summary>
 /// Uses an FNV-1a hash of the id to pick variant 0 or 1, so the same id always gets the same line.
 /// Example: "coin" becomes "coin0" or "coin1".
@@ -104,13 +100,13 @@ static string Variant(string kind,string id){uint hash=2166136261;foreach(var c 
 /// landed and no draw. A knock plays at half volume and starts the pointer flinch, while idle lines
 /// queue at priority 1. Post cues queue at 60. Any other cue returns without being recorded.
 /// </summary>
-internal void Cue(string cue,string id,double now){if(string.IsNullOrEmpty(cue)||string.IsNullOrEmpty(id)||lastCueId==id)return;if(cue=="knock"||cue.StartsWith("idle",StringComparison.Ordinal)){if(!NagroLoader.IdleBehaviour.Value||!plugin.Landed||plugin.snapshot?.Draw!=null)return;if(cue=="knock"){sound.Play(sound.Knock,plugin.SoundVolume*.5f);tickle=now;}else sound.Voice.Queue(cue,1,now);}else if(cue.StartsWith("post",StringComparison.Ordinal))sound.Voice.Queue(cue,60,now);else return;lastCueId=id;LastCue=cue;CueCount++;}
+internal void Cue(string cue,string id,double now){if(string.IsNullOrEmpty(cue)||string.IsNullOrEmpty(id)||lastCueId==id)return;if(cue=="knock"||cue.StartsWith("idle",StringComparison.Ordinal)){if(!NagroLoader.IdleBehaviour.Value||!plugin.Landed||plugin.snapshot?.Draw!=null)return;if(cue=="knock"){sound.Play(sound.Knock,plugin.SoundVolume*.5f);knockedAt=now;}else sound.Voice.Queue(cue,1,now);}else if(cue.StartsWith("post",StringComparison.Ordinal))sound.Voice.Queue(cue,60,now);else return;lastCueId=id;LastCue=cue;CueCount++;}
 /// <summary>
 /// A paid draw seen in the first valid snapshot, or while not landed, is marked committed, so its
 /// reveal is not announced later. Coin and draw cues play only within two seconds of the draw's
 /// start.
 /// </summary>
-internal void Tick(Snapshot state,double now){bool valid=state!=null&&!string.IsNullOrEmpty(state.Campaign),landed=plugin.Landed;if(valid&&(state.Draw?.Paid??false)&&(!seenState||!landed))committed=state.Draw.Id;if(valid)seenState=true;Printer.Tick(state?.Receipt,valid);var draw=valid&&landed?state.Draw:null;if(!NagroLoader.IdleBehaviour.Value)sound.Voice.StopIdle(now);if(draw!=null){sound.Voice.StopIdle(now);tickle=double.NegativeInfinity;if(accepted!=draw.Id){accepted=draw.Id;if(draw.AwaitingLever&&now-draw.Started<2)sound.Voice.Queue(Variant("coin",draw.Id),20,now);}if(!draw.AwaitingLever&&drawing!=draw.Id){drawing=draw.Id;if(now-draw.Started<2)sound.Voice.Queue(Variant("draw",draw.Id),30,now);}
+internal void Tick(Snapshot state,double now){bool valid=state!=null&&!string.IsNullOrEmpty(state.Campaign),landed=plugin.Landed;if(valid&&(state.Draw?.Paid??false)&&(!seenState||!landed))committed=state.Draw.Id;if(valid)seenState=true;Printer.Tick(state?.Receipt,valid);var draw=valid&&landed?state.Draw:null;if(!NagroLoader.IdleBehaviour.Value)sound.Voice.StopIdle(now);if(draw!=null){sound.Voice.StopIdle(now);knockedAt=double.NegativeInfinity;if(accepted!=draw.Id){accepted=draw.Id;if(draw.AwaitingLever&&now-draw.Started<2)sound.Voice.Queue(Variant("coin",draw.Id),20,now);}if(!draw.AwaitingLever&&drawing!=draw.Id){drawing=draw.Id;if(now-draw.Started<2)sound.Voice.Queue(Variant("draw",draw.Id),30,now);}
 // Picks the reveal category: unique, company item as parcel, small when the multiplier is at most
 // 2 for a super token or 1 otherwise, else cash. Example: multiplier 2 on a normal token is cash.
 // The steam seed is the token number, at least 1, so a token repeats its burst pattern.
@@ -118,7 +114,7 @@ if(draw.Paid&&committed!=draw.Id){committed=draw.Id;var category=draw.Prize.Kind
 // The lamp fades linearly over three seconds: 1.5 s after a reveal it is 0.5, giving intensity
 // 0.9. The flinch is a 2.5-degree sine at 19 rad/s that shrinks to zero over 0.8 s, added to the
 // pointer's 180-degree rest angle.
-if((!NagroLoader.UniquePresentation.Value)&&steam.particleCount>0)steam.Stop(true,ParticleSystemStopBehavior.StopEmittingAndClear);var lamp=NagroLoader.UniquePresentation.Value?Mathf.Clamp01(1-(float)(now-celebration)/3):0;trayLight.enabled=lamp>0;trayLight.intensity=lamp*1.8f;var flinch=now-tickle<.8?Mathf.Sin((float)(now-tickle)*19)*2.5f*Mathf.Clamp01(1-(float)(now-tickle)/.8f):0;cabinet.Pointer.localRotation=Quaternion.Euler(0,0,180+flinch);Sensor();sound.Voice.Tick(now,plugin.SoundVolume,counter&&counter.attacking);}
+if((!NagroLoader.UniquePresentation.Value)&&steam.particleCount>0)steam.Stop(true,ParticleSystemStopBehavior.StopEmittingAndClear);var lamp=NagroLoader.UniquePresentation.Value?Mathf.Clamp01(1-(float)(now-celebration)/3):0;trayLight.enabled=lamp>0;trayLight.intensity=lamp*1.8f;var flinch=now-knockedAt<.8?Mathf.Sin((float)(now-knockedAt)*19)*2.5f*Mathf.Clamp01(1-(float)(now-knockedAt)/.8f):0;cabinet.Pointer.localRotation=Quaternion.Euler(0,0,180+flinch);Sensor();sound.Voice.Tick(now,plugin.SoundVolume,counter&&counter.attacking);}
 /// <summary>
 /// Recomputes the target every 0.15 s while the Slerp runs every frame. nearest starts at 36, so
 /// only living, controlled players within 6 m and in front of the machine count, and the closest

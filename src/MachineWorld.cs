@@ -8,7 +8,6 @@
  * more slowly for unique equipment when the unique presentation is on.
  */
 using System;
-using GameNetcodeStuff;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
@@ -19,7 +18,7 @@ internal sealed class MachineWorld : IDisposable
     /// <summary>
     /// Seconds after the pull: the drum stops, the prize is paid.
     /// </summary>
-    const double RevealAt = 6.8, PayAt = 9;
+    internal const double RevealAt = 6.8, PayAt = 9;
     readonly NagroPlugin plugin;
     readonly MachineCabinet cabinet;
     readonly MachineAudio sound;

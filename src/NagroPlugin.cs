@@ -13,11 +13,9 @@
  */
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
-using BepInEx;
 using BepInEx.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -484,13 +482,13 @@ public sealed class NagroPlugin : MonoBehaviour
             var position = RiftPlayerPosition(player);
             if (Vector3.Dot(position - V(entry), normal) < .05f ||
                 Physics.Linecast(player.gameplayCamera.transform.position + position - player.transform.position,
-                    V(entry) + Vector3.up * 1.55f + normal * .12f, RiftMask, QueryTriggerInteraction.Ignore))
+                    V(entry) + Vector3.up * PortalView.CenterHeight + normal * .12f, RiftMask, QueryTriggerInteraction.Ignore))
                 return;
         }
         if (!TryRiftExit(player, exit, out var destination))
         {
             // The obstruction notice goes to a player at most once every 2 s.
-            if (!gateNotices.TryGetValue(player.actualClientId, out var last2) || Now - last2 > 2)
+            if (!gateNotices.TryGetValue(player.actualClientId, out var lastNotice) || Now - lastNotice > 2)
             { gateNotices[player.actualClientId] = Now; Notice(player.actualClientId, "The other portal is obstructed."); }
             return;
         }
@@ -591,7 +589,7 @@ public sealed class NagroPlugin : MonoBehaviour
         if (!Change(() => { record.Charges = 0; record.Status = TokenStatus.Consumed; campaign.CoreDay = DayKey; campaign.FreezeUtc = DateTime.UtcNow.AddSeconds(30).Ticks; }))
             return;
         freezeUntil = Now + 30;
-        var pulse = player.gameplayCamera.transform.position + player.gameplayCamera.transform.forward * 1;
+        var pulse = player.gameplayCamera.transform.position + player.gameplayCamera.transform.forward;
         Consume(player, player.currentlyHeldObjectServer);
         // Applies the freeze on the host at once instead of waiting for the next Update.
         FreezeController.Tick();
@@ -714,7 +712,7 @@ public sealed class NagroPlugin : MonoBehaviour
             HUDManager.Instance.SetCracksOnVisor(40); HUDManager.Instance.cadaverFilter = 0; HUDManager.Instance.audioListenerLowPass.enabled = false;
             Round.SetSpectateCameraToGameOverMode(false, player);
         }
-        (AccessTools.Method(typeof(StartOfRound), "UpdatePlayerVoiceEffects") as MethodInfo)?.Invoke(Round, null);
+        AccessTools.Method(typeof(StartOfRound), "UpdatePlayerVoiceEffects")?.Invoke(Round, null);
     }
 
     /// <summary>
@@ -769,7 +767,7 @@ public sealed class NagroPlugin : MonoBehaviour
     /// The round's active camera, falling back to the local player's gameplay camera and then to
     /// Camera.main.
     /// </summary>
-    internal static Camera ViewCamera => !Round || !Round.activeCamera ? Local ? Local.gameplayCamera : Camera.main : (Camera)Round.activeCamera;
+    internal static Camera ViewCamera => !Round || !Round.activeCamera ? Local ? Local.gameplayCamera : Camera.main : Round.activeCamera;
     /// <summary>
     /// Network server time while a session is listening, otherwise unscaled local time; the
     /// deadlines that peers compare across the network use this clock.
@@ -833,7 +831,7 @@ public sealed class NagroPlugin : MonoBehaviour
             item.meshVariants = Array.Empty<Mesh>();
             item.materialVariants = Array.Empty<Material>();
             item.positionOffset = new Vector3(.02f, -.02f, .07f);
-            item.rotationOffset = new Vector3(0, 0, 0);
+            item.rotationOffset = Vector3.zero;
             // Tokens get an empty grab animation and the insert tooltip; each equipment kind gets
             // its own tooltips.
             if (kind <= GearKind.SuperToken) item.grabAnim = "";
@@ -969,15 +967,15 @@ public sealed class NagroPlugin : MonoBehaviour
     internal void CheckpointShip()
     {
         if (!Server || !GameNetworkManager.Instance || !Round) return;
-        var temp = new List<GrabbableObject>();
+        var outside = new List<GrabbableObject>();
         try
         {
             foreach (var item in UnityEngine.Object.FindObjectsOfType<GrabbableObject>())
                 if (!item.isInShipRoom && !(item.playerHeldBy && item.playerHeldBy.isInHangarShipRoom) && !item.deactivated)
-                { item.deactivated = true; temp.Add(item); }
+                { item.deactivated = true; outside.Add(item); }
             AccessTools.Method(typeof(GameNetworkManager), "SaveItemsInShip").Invoke(GameNetworkManager.Instance, null);
         }
-        finally { foreach (var item in temp) if (item) item.deactivated = false; }
+        finally { foreach (var item in outside) if (item) item.deactivated = false; }
     }
 
     /// <summary>
@@ -1109,7 +1107,7 @@ public sealed class NagroPlugin : MonoBehaviour
         string json = JsonConvert.SerializeObject(value, JsonSettings);
         if (name == StateMessage && json.Length > 60000)
         {
-            if (json.Length > 2000000) { Logger.LogError("Reward snapshot exceeded the transfer limit."); return; }
+            if (json.Length > SnapshotAssembly.MaximumCharacters) { Logger.LogError("Reward snapshot exceeded the transfer limit."); return; }
             // Each fragment re-enters Packet under the fragment name, so it takes the plain send
             // path below.
             foreach (var fragment in SnapshotAssembly.Split(json, ((Snapshot)value).Revision))
@@ -1677,11 +1675,11 @@ public sealed class NagroPlugin : MonoBehaviour
     /// </summary>
     internal bool Ready()
     {
-        var gnm = GameNetworkManager.Instance;
-        if (!Server || !gnm || !Round || Round.isChallengeFile || !TimeOfDay.Instance || string.IsNullOrEmpty(gnm.currentSaveFileName)) return false;
-        if (slot != gnm.currentSaveFileName)
+        var manager = GameNetworkManager.Instance;
+        if (!Server || !manager || !Round || Round.isChallengeFile || !TimeOfDay.Instance || string.IsNullOrEmpty(manager.currentSaveFileName)) return false;
+        if (slot != manager.currentSaveFileName)
         {
-            slot = gnm.currentSaveFileName; invalidSave = pendingPickupSave = false; campaign = null; live.Clear(); ResetAutomaticRevival();
+            slot = manager.currentSaveFileName; invalidSave = pendingPickupSave = false; campaign = null; live.Clear(); ResetAutomaticRevival();
             try
             {
                 string data = ES3.Load<string>(SaveKey, slot, (string)null);
@@ -2001,14 +1999,14 @@ public sealed class NagroPlugin : MonoBehaviour
         for (int i = 0; i < 13; i++)
         {
             float angle = i * Mathf.PI / 6;
-            var probe = position + Vector3.up * 1.55f;
-            if (i < 12) probe += side * (Mathf.Cos(angle) * 1.55f * .47f) + Vector3.up * (Mathf.Sin(angle) * 3.1f * .47f);
+            var probe = position + Vector3.up * PortalView.CenterHeight;
+            if (i < 12) probe += side * (Mathf.Cos(angle) * PortalView.Width * .47f) + Vector3.up * (Mathf.Sin(angle) * PortalView.Height * .47f);
             if (!Physics.Raycast(probe + normal * .28f, -normal, out var surface, .5f, RiftMask, QueryTriggerInteraction.Ignore) ||
                 Vector3.Dot(surface.normal, normal) < .97f || Mathf.Abs(Vector3.Dot(surface.point - wall.point, normal)) > .1f) return false;
         }
         var rotation = Quaternion.LookRotation(normal);
         // The portal volume just in front of the wall must hold nothing but the player.
-        if (Physics.OverlapBox(position + Vector3.up * 1.55f + normal * .3f, new Vector3(.69749993f, 1.4569999f, .15f), rotation, RiftMask, QueryTriggerInteraction.Ignore)
+        if (Physics.OverlapBox(position + Vector3.up * PortalView.CenterHeight + normal * .3f, new Vector3(PortalView.Width * .45f, PortalView.Height * .47f, .15f), rotation, RiftMask, QueryTriggerInteraction.Ignore)
             .Any(c => c && !c.transform.IsChildOf(player.transform))) return false;
         // An anchor whose exit area lies inside the ship is stored in ship space with flag 2.
         bool ship = InShip(position + normal * reach);
@@ -2070,12 +2068,11 @@ public sealed class NagroPlugin : MonoBehaviour
     /// </summary>
     internal static double SecondsToDeparture()
     {
-        var sor = Round;
         var time = TimeOfDay.Instance;
-        if (!sor || !time) return double.PositiveInfinity;
-        if (sor.shipIsLeaving) return 0;
-        if (!sor.currentLevel || !sor.currentLevel.planetHasTime) return double.PositiveInfinity;
-        double rate = time.globalTimeSpeedMultiplier * sor.currentLevel.DaySpeedMultiplier * Time.timeScale;
+        if (!Round || !time) return double.PositiveInfinity;
+        if (Round.shipIsLeaving) return 0;
+        if (!Round.currentLevel || !Round.currentLevel.planetHasTime) return double.PositiveInfinity;
+        double rate = time.globalTimeSpeedMultiplier * Round.currentLevel.DaySpeedMultiplier * Time.timeScale;
         if (!(rate > 0) || time.totalTime <= 0) return double.PositiveInfinity;
         double value = Math.Max(0, (time.shipLeaveAutomaticallyTime - time.normalizedTimeOfDay) * time.totalTime / rate);
         return Instance && Instance.Frozen ? value + Math.Max(0, Instance.freezeUntil - Instance.Now) : value;
@@ -2434,7 +2431,7 @@ public sealed class NagroPlugin : MonoBehaviour
         // draw.
         draw = campaign.Draw;
         if (draw == null) return;
-        if (!draw.Paid && Now - draw.Started >= 9)
+        if (!draw.Paid && Now - draw.Started >= MachineWorld.PayAt)
         {
             try { Pay(draw); }
             catch (Exception e) { Logger.LogError("Reward delivery remains pending: " + e); }

@@ -10,31 +10,24 @@
  */
 using System;
 using System.Reflection;
-using System.Security.Cryptography;
-using Newtonsoft.Json;
-using Nagrodomad;
 using UnityEngine;
 using Unity.Netcode;
 using HarmonyLib;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections;
 using System.Linq;
-using UnityEngine.UI;
 using System.Diagnostics;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using System.Runtime.CompilerServices;
-using LethalLib.Modules;
-using System.Text.RegularExpressions;
 using UnityEngine.AI;
 
 namespace Nagrodomad {
 	/// <summary>
 	/// Plugin entry point; its dependency attribute requires LethalLib to be loaded first.
 	/// </summary>
-	[BepInPlugin("galtavo.nagrodomad", "Prize-O-Matic", "0.7.1")]
+	[BepInPlugin(NagroPlugin.Id, "Prize-O-Matic", NagroPlugin.Version)]
 	[BepInDependency("evaisa.lethallib", "1.2.0")]
 	public sealed class NagroLoader : BaseUnityPlugin {
 		internal static ManualLogSource Log;
@@ -55,11 +48,11 @@ namespace Nagrodomad {
 			IdleInterval = Config.Bind("Presentation", "Idle interval", 100f, new ConfigDescription("Average seconds between idle events, with slight variation. Events require an idle machine and a nearby living employee.", new AcceptableValueRange<float>(30f, 600f)));
 			ReceiptPrinter = Config.Bind("Presentation", "Receipt printer", true, "Print the last committed reward on a decorative receipt attached to the machine. It does not occupy inventory slots.");
 			UniquePresentation = Config.Bind("Presentation", "Unique reward presentation", true, "Use a mechanical approval sound, warm tray light, steam and a slower hatch opening for unique equipment.");
-			Patches = new Harmony("galtavo.nagrodomad");
+			Patches = new Harmony(NagroPlugin.Id);
 			// PatchAll applies every [HarmonyPatch] class in this assembly, including the nested
 			// patch classes of FreezeController.
 			Patches.PatchAll(typeof(NagroLoader).Assembly);
-			Logger.LogInfo("Prize-O-Matic 0.7.1 bootstrap configured.");
+			Logger.LogInfo("Prize-O-Matic " + NagroPlugin.Version + " bootstrap configured.");
 		}
 	}
 

@@ -4,10 +4,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.IO.Compression;
-using UnityEngine;
-using UnityEngine.Rendering.HighDefinition;
-using Newtonsoft.Json;
 namespace Nagrodomad;
 
 [Serializable]public sealed class Point{public float X,Y,Z,Yaw;public int Flags,Level,Seed;public bool Valid;}

@@ -78,7 +78,7 @@ namespace Nagrodomad
             long cents=checked(amount*100L);
             var batch=GrantMethod(type);
             if(batch==null)return GrantLegacy(type,receipt,people,cents,json);
-            return (bool)batch.Invoke(null,new object[] { receipt,people,cents,"galtavo.nagrodomad.campaign.v1",json });
+            return (bool)batch.Invoke(null,new object[] { receipt,people,cents,NagroPlugin.SaveKey,json });
         }
         static object Field(object value,string name)=>value.GetType().GetField(name,Instance).GetValue(value);
         static IList Accounts(object ledger)=>(IList)Field(ledger,"Wallets");
@@ -105,7 +105,7 @@ namespace Nagrodomad
             if(!known)file=new ES3File(slot);
             // The previous values are kept for rollback. Null means the key was absent.
             string oldWallet=file.Load<string>(WalletKey,null);
-            string oldCampaign=file.Load<string>("galtavo.nagrodomad.campaign.v1",null);
+            string oldCampaign=file.Load<string>(NagroPlugin.SaveKey,null);
             string oldReceipts=file.Load<string>(ReceiptsKey,null);
             var receipts=oldReceipts==null?new System.Collections.Generic.List<string>()
                 :JsonConvert.DeserializeObject<System.Collections.Generic.List<string>>(oldReceipts,NagroPlugin.JsonSettings)
@@ -129,7 +129,7 @@ namespace Nagrodomad
             try
             {
                 file.Save(WalletKey,JsonConvert.SerializeObject(next,NagroPlugin.JsonSettings));
-                file.Save("galtavo.nagrodomad.campaign.v1",json);
+                file.Save(NagroPlugin.SaveKey,json);
                 file.Save(ReceiptsKey,JsonConvert.SerializeObject(receipts,NagroPlugin.JsonSettings));
                 // The wallet, campaign and receipts keys reach disk in one sync.
                 file.Sync(new ES3Settings(slot){location=ES3.Location.File});
@@ -141,7 +141,7 @@ namespace Nagrodomad
                 if(known)
                 {
                     Restore(file,WalletKey,oldWallet);
-                    Restore(file,"galtavo.nagrodomad.campaign.v1",oldCampaign);
+                    Restore(file,NagroPlugin.SaveKey,oldCampaign);
                     Restore(file,ReceiptsKey,oldReceipts);
                 }
                 throw;

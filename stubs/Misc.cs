@@ -1,6 +1,5 @@
-// Stand-ins for small outside namespaces that the mod names: TextMeshPro (TMPro), Unity.Collections'
+// Stand-ins for small outside namespaces that the mod names: Unity.Collections'
 // allocators, Unity's UI image and Unity's events. Only what the mod and the game's stand-in call.
-namespace TMPro { public class TextMeshPro : UnityEngine.Component { } }
 namespace Unity.Collections { public enum Allocator { Invalid, None, Temp, TempJob, Persistent } }
 namespace UnityEngine.UI { public class Image : Behaviour { public Color color = Color.white; } }
 namespace UnityEngine.Events
